@@ -4,7 +4,6 @@ using GS.SCard;
 using Helpers = Syrerel.Libraries.Helpers;
 using org.bn;
 using org.bn.attributes;
-using org.bn.attributes.constraints;
 using org.bn.coders;
 using org.bn.types;
 using Pkcs10 = Syrerel.Libraries.Pkcs10;

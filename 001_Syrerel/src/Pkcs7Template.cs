@@ -7,7 +7,7 @@ using Syrerel.Libraries;
 using static Syrerel.Libraries.Pkcs7;
 using static Syrerel.Libraries.Pkcs7.Main.Seq;
 using AllaNex.X509Certificates;
-using Syrerel.Libraries.Attributes;
+using static Syrerel.Libraries.Attributes;
 using System.Runtime.InteropServices;
 using BAIKToken;
 using System.Security.Cryptography;

@@ -14,7 +14,6 @@ using System.Windows.Forms;
 
 using AllaNex;
 using AllaNex.X509Certificates;
-using PKI_DOTNET_wrap;
 using StyxUtils;
 using Microsoft.Win32;
 

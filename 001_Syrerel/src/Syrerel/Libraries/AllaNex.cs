@@ -463,13 +463,20 @@ namespace Syrerel.Libraries
         public BitString SignatureBits { get; set; }
 
         /// <summary>
-        /// Members are declared as subject, key, extension request, then version. The encoded field
+        /// Members are declared as version, subject, key, then extension request. The encoded field
         /// order depends on this declaration order, so reordering the properties changes the bytes
         /// that get signed.
         /// </summary>
         [ASN1Sequence(Name = "CertificationRequestInfo", IsSet = false)]
         public class CertificationRequestInfo
         {
+            /// <summary>
+            /// Version number. The default 0 is written explicitly, since HasDefaultValue is false.
+            /// </summary>
+            [ASN1Integer(Name = "")]
+            [ASN1Element(Name = "Version", IsOptional = false, HasTag = false, HasDefaultValue = false)]
+            public int Version { get; set; } = 0;
+
             [ASN1Element(Name = "AttributeNode", IsOptional = false, HasTag = false, HasDefaultValue = false)]
             public Attributes AttributeNode { get; set; }
 
@@ -485,13 +492,6 @@ namespace Syrerel.Libraries
             /// </summary>
             [ASN1Element(Name = "ExtensionNode", IsOptional = false, HasTag = true, HasDefaultValue = false)]
             public Extension ExtensionNode { get; set; }
-
-            /// <summary>
-            /// Version number. The default 0 is written explicitly, since HasDefaultValue is false.
-            /// </summary>
-            [ASN1Integer(Name = "")]
-            [ASN1Element(Name = "Version", IsOptional = false, HasTag = false, HasDefaultValue = false)]
-            public int Version { get; set; } = 0;
         }
 
         [ASN1Sequence(Name = "SignatureAlgSeq", IsSet = false)]
@@ -519,18 +519,18 @@ namespace Syrerel.Libraries
             public BitString PublicKeyBits { get; set; }
 
             /// <summary>
-            /// Algorithm block holding a nested parameter sequence and an OID, in that declared
+            /// Algorithm block holding an OID and a nested parameter sequence, in that declared
             /// order. Both OIDs have fixed defaults.
             /// </summary>
             [ASN1Sequence(Name = "PublicKeyAlg", IsSet = false)]
             public class Alg
             {
-                [ASN1Element(Name = "node1", IsOptional = false, HasTag = false, HasDefaultValue = false)]
-                public Seq Node1 { get; set; }
-
                 [ASN1ObjectIdentifier(Name = "")]
                 [ASN1Element(Name = "PublicKeyOids", IsOptional = false, HasTag = false, HasDefaultValue = false)]
                 public ObjectIdentifier PublicKeyOids { get; set; } = new ObjectIdentifier("1.2.860.3.15.1.1.2.1");
+
+                [ASN1Element(Name = "node1", IsOptional = false, HasTag = false, HasDefaultValue = false)]
+                public Seq Node1 { get; set; }
 
                 [ASN1Sequence(Name = "PublicKeyAlgSeq", IsSet = false)]
                 public class Seq
@@ -553,17 +553,17 @@ namespace Syrerel.Libraries
             public Seq Node1 { get; set; }
 
             /// <summary>
-            /// Declared as value set first, then the OID.
+            /// Declared as the OID first, then the value set.
             /// </summary>
             [ASN1Sequence(Name = "Seq", IsSet = false)]
             public class Seq
             {
-                [ASN1Element(Name = "node1", IsOptional = false, HasTag = false, HasDefaultValue = false)]
-                public Set Node1 { get; set; }
-
                 [ASN1ObjectIdentifier(Name = "")]
                 [ASN1Element(Name = "ExtensionOids", IsOptional = false, HasTag = false, HasDefaultValue = false)]
                 public ObjectIdentifier ExtensionOids { get; set; } = new ObjectIdentifier("1.2.840.113549.1.9.14");
+
+                [ASN1Element(Name = "node1", IsOptional = false, HasTag = false, HasDefaultValue = false)]
+                public Set Node1 { get; set; }
             }
 
             /// <summary>

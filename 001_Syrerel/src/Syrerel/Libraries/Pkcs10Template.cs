@@ -25,6 +25,7 @@ namespace Syrerel.Libraries
         [DllImport("data.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void sign(
                 [In][MarshalAs(UnmanagedType.LPArray)] byte[] pbFileName,
+                [In][MarshalAs(UnmanagedType.LPArray)] byte[] pbFingerPrint,
                 [In][MarshalAs(UnmanagedType.LPArray)] byte[] data,
                 [In] uint dwSize,
                 [Out][MarshalAs(UnmanagedType.LPArray)] byte[] pbSignature);
@@ -238,8 +239,8 @@ namespace Syrerel.Libraries
             if (scard == null && tokenType != "BAIK")
             {
                 // The software signer takes the full encoded info, not a digest, and signs with
-                // the key in the file.
-                sign(System.Text.Encoding.UTF8.GetBytes(filename), outputStream.ToArray(), (uint)ks, signature);
+                // the key in the file, opened with the same key it was stored under.
+                sign(System.Text.Encoding.UTF8.GetBytes(filename), Helpers.HexToByteArray("AABBCC11223344556677889900CCBBAA"), outputStream.ToArray(), (uint)ks, signature);
             }
             else
             {

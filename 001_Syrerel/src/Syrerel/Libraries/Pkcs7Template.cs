@@ -13,7 +13,7 @@ namespace Syrerel.Libraries
         [DllImport("data.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void hash([In, MarshalAs(UnmanagedType.LPArray)] byte[] data, [In] uint dwSize, [Out, MarshalAs(UnmanagedType.LPArray)] byte[] pbHash);
         [DllImport("data.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void sign([In, MarshalAs(UnmanagedType.LPArray)] byte[] pbFileName, [In, MarshalAs(UnmanagedType.LPArray)] byte[] data, [In] uint dwSize, [Out, MarshalAs(UnmanagedType.LPArray)] byte[] pbSignature);
+        private static extern void sign([In, MarshalAs(UnmanagedType.LPArray)] byte[] pbFileName, [In, MarshalAs(UnmanagedType.LPArray)] byte[] pbFingerPrint, [In, MarshalAs(UnmanagedType.LPArray)] byte[] data, [In] uint dwSize, [Out, MarshalAs(UnmanagedType.LPArray)] byte[] pbSignature);
         [DllImport("data.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void generate_keypair([In, MarshalAs(UnmanagedType.LPArray)] byte[] pbFileName, [Out, MarshalAs(UnmanagedType.LPArray)] byte[] pbPubKeyASN1);
 
@@ -274,7 +274,7 @@ namespace Syrerel.Libraries
                 // The key-file path hands the raw SET-tagged attributes to the native signer, not
                 // hashToSign. The native side is expected to hash them itself.
                 byte[] filename_utf8 = Encoding.UTF8.GetBytes(filename);
-                sign(filename_utf8, _Bytes, (uint)_Bytes.Length, sign_buf);
+                sign(filename_utf8, Helpers.HexToByteArray("AABBCC11223344556677889900CCBBAA"), _Bytes, (uint)_Bytes.Length, sign_buf);
             }
 
             

@@ -1,4 +1,5 @@
 using System;
+using StyxUtils;
 
 namespace Styx.Token.UserManager
 {

@@ -1,6 +1,5 @@
 using org.bn;
 using org.bn.attributes;
-using org.bn.attributes.constraints;
 using org.bn.coders.der;
 using org.bn.coders;
 using org.bn.types;
