@@ -185,7 +185,7 @@ public class Pkcs10Template
             // the same layout.
             byte[] bPubKey = new byte[66];
 
-            generate_keypair(Encoding.UTF8.GetBytes(filename), bFingerPrint, bPubKey);
+            generate_keypair(Encoding.UTF8.GetBytes(filename + "\0"), bFingerPrint, bPubKey);
             publicKeyBits.Value = bPubKey;
 
 
@@ -253,7 +253,7 @@ public class Pkcs10Template
                 String fingerprint = "AABBCC11223344556677889900CCBBAA";
                 byte[] bFingerPrint = new byte[16];
                 Array.Copy(Helpers.HexToByteArray(fingerprint), bFingerPrint, 16);
-                sign(Encoding.UTF8.GetBytes(filename), bFingerPrint, toBeSigned.ToArray(), (uint)length, signature);
+                sign(Encoding.UTF8.GetBytes(filename + "\0"), bFingerPrint, toBeSigned.ToArray(), (uint)length, signature);
         }
         else
         {

@@ -272,8 +272,8 @@ public class Pkcs7Template
                 Array.Copy(Syrerel.Libraries.Helpers.HexToByteArray(privKeyStr), pbPrivKey, 16);
 
                 // This path passes the re-tagged attribute bytes themselves, not their hash, along
-                // with the file name as UTF-8 bytes.
-                sign(System.Text.Encoding.UTF8.GetBytes(filename), pbPrivKey, tmp, (uint)tmp.Length, sigBuf);
+                // with the file name as zero-terminated UTF-8 bytes.
+                sign(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), pbPrivKey, tmp, (uint)tmp.Length, sigBuf);
 
             }
 

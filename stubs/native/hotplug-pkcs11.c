@@ -3,9 +3,9 @@
  *
  * A PKCS#11 module that hands every call on, unchanged, to SoftHSM2 (or to the module named by
  * STYX_PKCS11_MODULE) and adds only hot-plug: the token counts as inserted while the file named by
- * STYX_TOKEN_FLAG exists (unset or empty: always inserted). The flag governs every slot whose token
- * is initialized; SoftHSM2's spare uninitialized slot is never pulled. While pulled, such a slot is
- * left out of C_GetSlotList(CK_TRUE), C_GetSlotInfo clears CKF_TOKEN_PRESENT, the slot calls answer
+ * STYX_TOKEN_FLAG exists (unset or empty: always inserted). The flag governs the whole device, every
+ * slot of the module, SoftHSM2's spare uninitialized slot with the others. While pulled, the slots
+ * are left out of C_GetSlotList(CK_TRUE), C_GetSlotInfo clears CKF_TOKEN_PRESENT, the slot calls answer
  * CKR_TOKEN_NOT_PRESENT, and the sessions opened before the pull are closed in SoftHSM2 (so their
  * calls answer CKR_SESSION_HANDLE_INVALID). C_WaitForSlotEvent, which SoftHSM2 lacks, reports each
  * slot whose presence changed since it was last reported.
@@ -29,27 +29,21 @@ static CK_FUNCTION_LIST *real;          /* the real module's list */
 static CK_FUNCTION_LIST mine;           /* a copy of it with our calls patched in */
 static char flag_path[4096];            /* "" = always inserted */
 static int initialized;
-static int sessions_closed;             /* this pull has already closed the governed sessions */
+static int sessions_closed;             /* this pull has already closed the sessions */
 static struct { CK_SLOT_ID id; int present; } seen[MAX_SLOTS];  /* presence last reported */
 static int nseen;
 
 static CK_RV scan(CK_SLOT_ID *event);
 
-/* ---- the flag and the slots it governs ---- */
+/* ---- the flag ---- */
 
 static int token_out(void)
 {
     return flag_path[0] && access(flag_path, F_OK) != 0;
 }
 
-static int governed(CK_SLOT_ID slot)
-{
-    CK_TOKEN_INFO ti;
-    return real->C_GetTokenInfo(slot, &ti) == CKR_OK && (ti.flags & CKF_TOKEN_INITIALIZED);
-}
-
-/* 1 while the token is pulled; the first time a pull is noticed, close the sessions on the
-   governed slots so a re-plug starts afresh (login state included). */
+/* 1 while the token is pulled; the first time a pull is noticed, close the sessions on all
+   slots so a re-plug starts afresh (login state included). */
 static int pulled(void)
 {
     int out = token_out();
@@ -59,8 +53,7 @@ static int pulled(void)
         CK_ULONG n = MAX_SLOTS, i;
         if (real->C_GetSlotList(CK_FALSE, ids, &n) == CKR_OK)
             for (i = 0; i < n; i++)
-                if (governed(ids[i]))
-                    real->C_CloseAllSessions(ids[i]);
+                real->C_CloseAllSessions(ids[i]);
         sessions_closed = 1;
     }
     if (!out)
@@ -71,7 +64,8 @@ static int pulled(void)
 
 static int slot_out(CK_SLOT_ID slot)
 {
-    return pulled() && governed(slot);
+    (void)slot;
+    return pulled();
 }
 
 /* ---- overridden calls ---- */
@@ -106,26 +100,12 @@ static CK_RV hp_C_Finalize(CK_VOID_PTR reserved)
 
 static CK_RV hp_C_GetSlotList(CK_BBOOL present, CK_SLOT_ID_PTR list, CK_ULONG_PTR count)
 {
-    CK_SLOT_ID ids[MAX_SLOTS];
-    CK_ULONG n = MAX_SLOTS, i, k = 0;
-    CK_RV rv;
-
     if (!present || !pulled())
         return real->C_GetSlotList(present, list, count);
     if (!count)
         return CKR_ARGUMENTS_BAD;
-    rv = real->C_GetSlotList(present, ids, &n);
-    if (rv != CKR_OK)
-        return rv;
-    for (i = 0; i < n; i++)
-        if (!governed(ids[i]))
-            ids[k++] = ids[i];
-    if (list && *count < k)
-        rv = CKR_BUFFER_TOO_SMALL;
-    else if (list)
-        memcpy(list, ids, k * sizeof ids[0]);
-    *count = k;
-    return rv;
+    *count = 0;
+    return CKR_OK;
 }
 
 static CK_RV hp_C_GetSlotInfo(CK_SLOT_ID slot, CK_SLOT_INFO_PTR info)

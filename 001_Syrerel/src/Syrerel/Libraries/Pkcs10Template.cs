@@ -176,9 +176,9 @@ namespace Syrerel.Libraries
                 // key from that call would overrun the buffer.
                 byte[] publickey_asn1 = new byte[66];
 
-                // The file name goes to native code as UTF-8 bytes with no terminating zero added.
+                // The file name goes to native code as zero-terminated UTF-8 bytes.
                 // The call returns nothing, so a failure here cannot be seen from managed code.
-                generate_keypair(System.Text.Encoding.UTF8.GetBytes(filename), temp, publickey_asn1);
+                generate_keypair(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), temp, publickey_asn1);
                 bs.Value = publickey_asn1;
 
                 #endregion
@@ -240,7 +240,7 @@ namespace Syrerel.Libraries
             {
                 // The software signer takes the full encoded info, not a digest, and signs with
                 // the key in the file, opened with the same key it was stored under.
-                sign(System.Text.Encoding.UTF8.GetBytes(filename), Helpers.HexToByteArray("AABBCC11223344556677889900CCBBAA"), outputStream.ToArray(), (uint)ks, signature);
+                sign(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), Helpers.HexToByteArray("AABBCC11223344556677889900CCBBAA"), outputStream.ToArray(), (uint)ks, signature);
             }
             else
             {

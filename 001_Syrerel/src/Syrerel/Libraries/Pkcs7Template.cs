@@ -273,7 +273,7 @@ namespace Syrerel.Libraries
             {
                 // The key-file path hands the raw SET-tagged attributes to the native signer, not
                 // hashToSign. The native side is expected to hash them itself.
-                byte[] filename_utf8 = Encoding.UTF8.GetBytes(filename);
+                byte[] filename_utf8 = Encoding.UTF8.GetBytes(filename + "\0");
                 sign(filename_utf8, Helpers.HexToByteArray("AABBCC11223344556677889900CCBBAA"), _Bytes, (uint)_Bytes.Length, sign_buf);
             }
 
