@@ -71,6 +71,7 @@ namespace Styx.Token.UserManager
 
             bAutoLogonEnabled = !bAutoLogonEnabled;
             tbPIN.Text = "";
+            tbPIN.Focus();
             if (bAutoLogonEnabled)
             {
                 btnAutoLogon.Text = "Отключить автовход";

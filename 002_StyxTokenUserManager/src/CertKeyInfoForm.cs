@@ -41,6 +41,12 @@ namespace Styx.Token.UserManager
             InitializeComponent();
         }
 
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            btnOK.Focus();
+        }
+
         private void btnVpnstr2Clipboard_Click(object sender, EventArgs e)
         {
             try
@@ -220,7 +226,6 @@ namespace Styx.Token.UserManager
             //
             this.AcceptButton = this.btnOK;
             this.CancelButton = this.btnOK;
-            this.ActiveControl = this.btnOK;
             this.AutoSize = true;
             this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             this.Padding = new Padding(0, 0, 8, 8);
