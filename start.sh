@@ -24,7 +24,7 @@ export STYX_PKCS11_MODULE=/usr/lib/softhsm/libsofthsm2.so
 export STYX_TOKEN_FLAG=${STYX_TOKEN_FLAG:-$run/token-present}
 export STYXEXT_PIN_DIR=${STYXEXT_PIN_DIR:-$run/pins}
 touch "$STYX_TOKEN_FLAG"
-ln -sf "$here/stubs/native/out/hotplug-pkcs11.so" "$run/\\eTPKCS11.dll"
+ln -sf "$bin/hotplug-pkcs11.so" "$run/\\eTPKCS11.dll"
 export LD_LIBRARY_PATH=$run${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 
 if [ -z "$DISPLAY" ]; then
