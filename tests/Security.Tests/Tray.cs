@@ -39,7 +39,9 @@ namespace Security.Tests
         public static readonly string Dir = Path.Combine(Path.GetTempPath(), "torravio-tests-" + Process.GetCurrentProcess().Id);
         public static readonly string Flag = Path.Combine(Dir, "token-present");
         public static readonly string Log = Path.GetTempPath() + "TorraVio.log";
-        public readonly Main Program;
+        public Main Program { get; private set; }
+        public Control Ui { get; private set; }
+        public readonly Thread UiThread;
 
         public Tray()
         {
@@ -58,9 +60,24 @@ namespace Security.Tests
             Run("ln", "-sf hotplug-pkcs11.so '" + Path.Combine(bin, "\\eTPKCS11.dll") + "'");
             Environment.CurrentDirectory = bin;
 
-            var login = Answer<LoginForm>(f => { f.tbPassword.Text = Pin; f.DialogResult = DialogResult.OK; });
-            var advice = AnswerMessage(DialogResult.OK);
-            Program = new Main();
+            // As Program.Main does: the program's message loop, on a thread of its own that is the
+            // first to use WinForms (Mono posts Application.Exit's quit to that thread).
+            System.Threading.Tasks.Task login = null, advice = null;
+            var started = new ManualResetEvent(false);
+            UiThread = new Thread(() =>
+            {
+                Ui = new Control();
+                Ui.CreateControl();
+                login = Answer<LoginForm>(f => { f.tbPassword.Text = Pin; f.DialogResult = DialogResult.OK; });
+                advice = AnswerMessage(DialogResult.OK);
+                Program = new Main();
+                started.Set();
+                Application.Run(Program);
+            });
+            UiThread.SetApartmentState(ApartmentState.STA);
+            UiThread.IsBackground = true;
+            UiThread.Start();
+            Assert.True(started.WaitOne(TimeSpan.FromMinutes(1)));
             login.Wait();
             advice.Wait();
         }
@@ -82,18 +99,28 @@ namespace Security.Tests
             }
         }
 
+        private static readonly HashSet<Form> answered = new HashSet<Form>();
+
         /// <summary>
-        /// The first open form of type T, once one is shown (a minute at most).
+        /// The first open form of type T that no one has answered yet, once one is shown (a minute
+        /// at most).
         /// </summary>
-        public static T WaitForm<T>() where T : Form
+        public static T WaitForm<T>(Func<T, bool> match = null) where T : Form
         {
             for (int i = 0; i < 1200; i++)
             {
                 try
                 {
-                    T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.IsHandleCreated);
-                    if (form != null)
-                        return form;
+                    lock (answered)
+                    {
+                        T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && f.IsHandleCreated &&
+                            !answered.Contains(f) && (match == null || match(f)));
+                        if (form != null)
+                        {
+                            answered.Add(form);
+                            return form;
+                        }
+                    }
                 }
                 catch (InvalidOperationException)
                 {
@@ -123,21 +150,7 @@ namespace Security.Tests
         {
             return System.Threading.Tasks.Task.Run(() =>
             {
-                Form box = null;
-                for (int i = 0; i < 1200 && box == null; i++)
-                {
-                    try
-                    {
-                        box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
-                    }
-                    catch (InvalidOperationException)
-                    {
-                    }
-                    if (box == null)
-                        Thread.Sleep(50);
-                }
-                if (box == null)
-                    throw new TimeoutException("no message box was shown");
+                Form box = WaitForm<Form>(f => f.GetType().Name == "MessageBoxForm");
                 Thread.Sleep(100);
                 string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
                 box.Invoke(new Action(() => box.DialogResult = answer));
