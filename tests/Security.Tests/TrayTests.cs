@@ -40,6 +40,17 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// Waits until Main has rebuilt the menu and set the icon for count slots (the icon is set
+        /// after the count is logged).
+        /// </summary>
+        private static void WaitRefresh(int from, int count)
+        {
+            string line = "m_slotDataList.Count: " + count;
+            Tray.WaitLog(from, line);
+            Tray.WaitLog(Tray.LogText().IndexOf(line, from, StringComparison.Ordinal), "refreshMenuItem Exit");
+        }
+
+        /// <summary>
         /// Pulls the token and waits until Main has dropped it.
         /// </summary>
         private static void Pull()
@@ -47,7 +58,7 @@ namespace Security.Tests
             int from = Tray.LogText().Length;
             File.Delete(Tray.Flag);
             Tray.WaitLog(from, "Styx_EjectToken (LM)");
-            Tray.WaitLog(from, "m_slotDataList.Count: 0");
+            WaitRefresh(from, 0);
         }
 
         /// <summary>
@@ -56,7 +67,7 @@ namespace Security.Tests
         private static void Plug(int from)
         {
             File.WriteAllText(Tray.Flag, "");
-            Tray.WaitLog(from, "m_slotDataList.Count: 2");
+            WaitRefresh(from, 2);
             Assert.True(Tray.Slots[0].m_bInsertComplete);
         }
 
@@ -188,8 +199,9 @@ namespace Security.Tests
             // "Выход" clicked on the program's own thread, as the menu does.
             int from = Tray.LogText().Length;
             var no = Tray.AnswerMessage(DialogResult.No);
-            tray.Ui.BeginInvoke(new Action(() => tray.Call("CloseMenuItem_Click", null, EventArgs.Empty)));
+            var click = System.Threading.Tasks.Task.Run(() => tray.Ui.Invoke(new Action(() => tray.Call("CloseMenuItem_Click", null, EventArgs.Empty))));
             Assert.StartsWith("Внимание! Завершение программы", no.Result);
+            click.Wait();
             Assert.True(tray.UiThread.IsAlive);
             Assert.True(Tray.TrayIcon.Visible);
 

@@ -1,0 +1,405 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using AllaNex;
+using Microsoft.Win32;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Styx.Cryptoki;
+using Styx.Cryptoki.Common;
+using Styx.Token.UserManager;
+using Xunit;
+using X509 = System.Security.Cryptography.X509Certificates.X509Certificate2;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The licensed jobs (T6-T12). The licence stand-in always refuses, so each test begins behind
+    /// the check: it leaves token 0 as the licensed path would (m_bAFRL, the lists, m_bLCKW) and
+    /// drives Main's own methods from there; Licensed() puts every slot back as the refusal leaves it.
+    /// </summary>
+    public partial class TrayTests
+    {
+        private static readonly byte[] Gost = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "gost2001.cer"));
+        private const string GostName = "Security.Tests GOST 2001";
+        private static readonly AsymmetricCipherKeyPair Rsa = NewRsa();
+
+        private static AsymmetricCipherKeyPair NewRsa()
+        {
+            var gen = new RsaKeyPairGenerator();
+            gen.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+            return gen.GenerateKeyPair();
+        }
+
+        /// <summary>
+        /// A self-signed certificate that ends at notAfter (only its dates matter to Main).
+        /// </summary>
+        private static byte[] Issue(string cn, DateTime notAfter)
+        {
+            var gen = new X509V3CertificateGenerator();
+            var name = new X509Name("CN=" + cn);
+            gen.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
+            gen.SetIssuerDN(name);
+            gen.SetSubjectDN(name);
+            gen.SetNotBefore(notAfter.AddYears(-1));
+            gen.SetNotAfter(notAfter);
+            gen.SetPublicKey(Rsa.Public);
+            return gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", Rsa.Private)).GetEncoded();
+        }
+
+        private static void Key(SlotDataNode token, string name, uint code, byte[] raw)
+        {
+            token.m_ListKeys.Add(name);
+            token.m_ListKeyCodes.Add(code);
+            token.m_ListKeyRaw.Add(raw);
+        }
+
+        private static void Cert(SlotDataNode token, string name, uint code, byte[] raw)
+        {
+            token.m_ListCerts.Add(name);
+            token.m_ListCertCodes.Add(code);
+            token.m_ListCertRaw.Add(raw);
+        }
+
+        private static ToolStripItem Item(string tag)
+        {
+            return new ToolStripMenuItem { Tag = tag };
+        }
+
+        /// <summary>
+        /// Runs body on token 0 as the licensed path leaves it; afterwards no slot has a licence,
+        /// lists or LCKW, the menu is rebuilt and the AS client's registry key is gone.
+        /// </summary>
+        private void Licensed(Action<SlotDataNode> body)
+        {
+            try
+            {
+                Tray.Slots[0].m_bAFRL = true;
+                body(Tray.Slots[0]);
+            }
+            finally
+            {
+                for (int i = 0; i < Tray.Slots.Count; i++)
+                {
+                    SlotDataNode s = Tray.Slots[i];
+                    s.m_bAFRL = s.m_bLCKW = false;
+                    s.m_ListKeys.Clear(); s.m_ListKeyCodes.Clear(); s.m_ListKeyRaw.Clear();
+                    s.m_ListCerts.Clear(); s.m_ListCertCodes.Clear(); s.m_ListCertRaw.Clear();
+                }
+                tray.Call("refreshMenuItems");
+                string key = Resource.ASCLIENT_REGKEY;
+                Registry.CurrentUser.DeleteSubKeyTree(key.Substring(0, key.LastIndexOf('\\')), false);
+            }
+        }
+
+        /// <summary>
+        /// Calls Main's menu handler, lets act work the dialog it shows, then closes the dialog.
+        /// </summary>
+        private void Dialog<T>(string handler, string tag, Action<T> act) where T : Form
+        {
+            var user = Tray.Answer<T>(f =>
+            {
+                try { act(f); }
+                finally { if (f.DialogResult == DialogResult.None) f.DialogResult = DialogResult.Cancel; }
+            });
+            tray.Call(handler, Item(tag), EventArgs.Empty);
+            user.Wait();
+        }
+
+        /// <summary>
+        /// Plugs the token in; Main logs in by the stored PIN, or by the dialog (answered with the
+        /// default PIN, then its advice) when byDialog. Returns the log of the insert.
+        /// </summary>
+        private static string TokenIn(bool byDialog)
+        {
+            int from = Tray.LogText().Length;
+            Task login = byDialog ? Tray.Answer<LoginForm>(f => { f.tbPassword.Text = Tray.Pin; f.DialogResult = DialogResult.OK; }) : null;
+            Task advice = byDialog ? Tray.AnswerMessage(DialogResult.OK) : null;
+            Plug(from);
+            if (byDialog)
+                Task.WaitAll(login, advice);
+            Assert.True(ChangePinForm.CheckPin(Tray.Pin, Tray.Slots[0].PIN));
+            return Tray.LogText().Substring(from);
+        }
+
+        [Fact]
+        public void T06_MenuShowsLicensedKeysCertificatesAndWritePermission()
+        {
+            Licensed(token =>
+            {
+                Key(token, "Ключ", 0, Gost);
+                Key(token, "Чужой", 0x80090016, Gost);
+                foreach (uint code in new uint[] { 0, 80, 2148081669, 5 })
+                    Cert(token, "c" + code, code, Gost);
+                token.m_bLCKW = true;
+                tray.Call("refreshMenuItems");
+                var root = (ToolStripMenuItem)Tray.TrayIcon.ContextMenuStrip.Items[0];
+                var items = root.DropDownItems.Cast<ToolStripItem>().ToList();
+                Assert.Equal(new[] { "Ключ", "80090016: Чужой", "c0", "c80", "c2148081669", "00000005: c5", "-", "Автодозапись разрешена", "Сменить PIN" },
+                    items.Select(i => i is ToolStripSeparator ? "-" : i.Text));
+                var images = new[] { Resource.stateKey, Resource.stateBadKey, Resource.stateCert, Resource.stateCert, Resource.stateCert, Resource.stateBadCert };
+                for (int i = 0; i < images.Length; i++)
+                    Assert.True(Tray.SameImage(images[i], items[i].Image), items[i].Text);
+                Assert.Equal(new object[] { "0:0", "0:1", "0:0", "0:3", "0" }, new[] { 0, 1, 2, 5, 8 }.Select(i => items[i].Tag));
+                Assert.True(Tray.SameImage(Resource.stateLic, root.Image));
+                Assert.True(Tray.SameIcon(Resource.tknDiff, Tray.TrayIcon.Icon)); // the blank slot has no licence
+
+                Tray.Slots[1].m_bAFRL = true;
+                tray.Call("refreshMenuItems");
+                Assert.True(Tray.SameIcon(Resource.tknOk, Tray.TrayIcon.Icon));
+
+                token.m_ListKeys.Clear(); token.m_ListKeyCodes.Clear(); token.m_ListKeyRaw.Clear();
+                token.m_ListCerts.Clear(); token.m_ListCertCodes.Clear(); token.m_ListCertRaw.Clear();
+                token.m_bLCKW = false;
+                tray.Call("refreshMenuItems");
+                root = (ToolStripMenuItem)Tray.TrayIcon.ContextMenuStrip.Items[0];
+                Assert.Equal(new[] { "Сменить PIN" }, root.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
+                Assert.True(Tray.SameIcon(Resource.tknEmpty, Tray.TrayIcon.Icon));
+            });
+            Assert.True(Tray.SameIcon(Resource.tknNoLic, Tray.TrayIcon.Icon));
+        }
+
+        [Fact]
+        public void T07_KeyAndCertificateDialogsShowTheCertificateAndSetTheAsClient()
+        {
+            var cert = new X509(Gost);
+            string vpn = "styxtoken eToken:" + Serial + ":" + cert.Thumbprint, copied = null;
+            Action<CertKeyInfoForm> fields = f =>
+            {
+                Assert.Equal(cert.NotBefore, f.dtFrom);
+                Assert.Equal(cert.NotAfter, f.dtTo);
+                Assert.Equal(cert.NotBefore.ToString("dd MMMM yyyy HH:mm:ss"), f.tbFrom.Text);
+                Assert.Equal(cert.NotAfter.ToString("dd MMMM yyyy HH:mm:ss"), f.tbTo.Text);
+                Assert.Contains("CN=" + GostName, f.tbSubject.Text);
+                Assert.Equal(cert.Thumbprint, f.tbFingerprint.Text);
+                Assert.Equal("1A2B3C4D", f.tbCertNum.Text);
+            };
+            Licensed(token =>
+            {
+                Key(token, "k", 0, Gost);
+                Cert(token, "c", 0, Gost);
+                var told = Tray.AnswerMessage(DialogResult.OK);
+                Dialog<CertKeyInfoForm>("ShowKeyDialog", "0:0", f =>
+                {
+                    fields(f);
+                    Assert.Equal(vpn, f.tbVpnString.Text);
+                    Assert.True(f.tbVpnString.Visible && f.btnVpnstr2Clipboard.Visible && f.btnSignAS.Visible && !f.btnCipherAS.Visible);
+                    f.btnVpnstr2Clipboard.PerformClick();
+                    copied = Clipboard.GetText();
+                    f.cbMode.Checked = true;
+                    f.btnSignAS.PerformClick();
+                });
+                Assert.Equal(vpn, copied);
+                Assert.Equal("Сертификат установлен для подписи в АС клиенте.", told.Result);
+
+                told = Tray.AnswerMessage(DialogResult.OK);
+                Dialog<CertKeyInfoForm>("ShowCertDialog", "0:0", f =>
+                {
+                    fields(f);
+                    Assert.True(!f.tbVpnString.Visible && !f.btnSignAS.Visible && f.btnCipherAS.Visible);
+                    f.btnCipherAS.PerformClick();
+                });
+                Assert.Equal("Сертификат установлен для шифрования в АС клиенте.", told.Result);
+
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(Resource.ASCLIENT_REGKEY))
+                {
+                    Assert.Equal(new object[] { "1A2B3C4D", cert.Thumbprint, 1, "1A2B3C4D", cert.Thumbprint, 0 },
+                        new[] { Resource.REGKEY_VALUE_SIGNCERTNUM, Resource.REGKEY_VALUE_SIGNCERTTHUMB, Resource.REGKEY_VALUE_SILENT,
+                                Resource.REGKEY_VALUE_CRYPTCERTNUM, Resource.REGKEY_VALUE_CRYPTCERTTHUMB, Resource.REGKEY_VALUE_ENCRYPT }.Select(v => rk.GetValue(v)));
+                }
+            });
+        }
+
+        /// <summary>
+        /// Changes the PIN through ShowPinDialog and hands back the message Main shows.
+        /// </summary>
+        private string ChangePin(string pin, string newPin)
+        {
+            var told = Tray.AnswerMessage(DialogResult.OK);
+            Dialog<ChangePinForm>("ShowPinDialog", "0", f =>
+            {
+                f.tbPIN.Text = pin;
+                f.tbNewPIN1.Text = f.tbNewPIN2.Text = newPin;
+                ((IButtonControl)f.AcceptButton).PerformClick();
+            });
+            return told.Result;
+        }
+
+        [Fact]
+        public void T08_ChangePinChangesTheTokenPinAndItsHash()
+        {
+            Licensed(token =>
+            {
+                bool done = false;
+                try
+                {
+                    Assert.StartsWith("PIN успешно изменен.", ChangePin(Tray.Pin, "5678"));
+                    Assert.True(ChangePinForm.CheckPin("5678", token.PIN));
+                    Assert.Equal("Некорректная длина пароля", ChangePin("5678", "12"));
+                    // The token took 5678: only then does it change back from it.
+                    Assert.StartsWith("PIN успешно изменен.", ChangePin("5678", Tray.Pin));
+                    Assert.True(ChangePinForm.CheckPin(Tray.Pin, token.PIN));
+                    done = true;
+                }
+                finally
+                {
+                    if (!done)
+                    {
+                        try { token.Session.SetPin("5678", Tray.Pin); } catch (Exception) { }
+                        using (var hash = new SxHashAlgorithm("GOST_R_34.11-94", "AllaNex Provider"))
+                            token.PIN = hash.GetHashHexLE(Encoding.UTF8.GetBytes(Tray.Pin));
+                    }
+                }
+            });
+        }
+
+        /// <summary>
+        /// Opens ShowTokenDialog, checks the state it shows, switches autologon with the PIN and
+        /// hands back the state shown after.
+        /// </summary>
+        private string SwitchAutologon(string shown)
+        {
+            string now = null;
+            Dialog<AutoLogonForm>("ShowTokenDialog", "0", f =>
+            {
+                Assert.Equal(shown, f.lblStatus.Text);
+                f.tbPIN.Text = Tray.Pin;
+                f.btnAutoLogon.PerformClick();
+                now = f.lblStatus.Text;
+            });
+            return now;
+        }
+
+        [Fact]
+        public void T09_AutologonDialogSwitchesTheStoredPinAndTheNextLoginFollows()
+        {
+            byte[] serial = StyxUtils.SxUtils.HexStringToByteArray(Serial);
+            uint type = Tray.Slots[0].TokenTypeID;
+            try
+            {
+                Licensed(token => Assert.Equal("Автовход включен", SwitchAutologon("Автовход отключен")));
+                Pull();
+                Assert.Contains("SxU_DecPIN :0 pinLength: 4", TokenIn(false));
+                Licensed(token => Assert.Equal("Автовход отключен", SwitchAutologon("Автовход включен")));
+                Pull();
+                Assert.DoesNotContain("SxU_DecPIN", TokenIn(true));
+            }
+            finally
+            {
+                CNGUnsafe.SxU_DelPIN(type, serial, (uint)serial.Length);
+            }
+        }
+
+        [Fact]
+        public void T10_WarningsForCertificatesEndingWithinAMonthOrEnded()
+        {
+            Licensed(token =>
+            {
+                Key(token, "k-good", 0, Gost);
+                Key(token, "k-soon", 0, Issue("k-soon", DateTime.Now.AddDays(29)));
+                Key(token, "k-ended", 0, Issue("k-ended", DateTime.Now.AddDays(-1)));
+                Key(token, "k-none", 0, new byte[0]);
+                Cert(token, "c-soon", 0, Issue("c-soon", DateTime.Now.AddDays(2)));
+                Cert(token, "c-ended", 0, Issue("c-ended", DateTime.Now.AddMinutes(-1)));
+                Cert(token, "c-good", 0, Issue("c-good", DateTime.Now.AddDays(31)));
+                var told = Tray.AnswerMessage(DialogResult.OK);
+                tray.Call("refreshWarningMessages");
+                string on = "!\n Токен eToken:" + Serial + "\n ";
+                Assert.Equal(" ВНИМАНИЕ: заканчивается срок действия ключевой пары" + on + "ключ: k-soon" +
+                             " ОШИБКА: закончился срок действия ключевой пары" + on + "ключ: k-ended" +
+                             " ВНИМАНИЕ: заканчивается срок сертификата удаленной стороны" + on + "сертификат: c-soon" +
+                             " ОШИБКА: закончился срок сертификата удаленной стороны" + on + "сертификат: c-ended", told.Result);
+            });
+        }
+
+        [Fact]
+        public void T11_TheSingleKeyPairIsRegisteredForTheAsClient()
+        {
+            byte[] peer = Issue("peer", DateTime.Now.AddYears(1));
+            X509 key = new X509(Gost), cert = new X509(peer);
+            Licensed(token =>
+            {
+                Key(token, "k", 0, Gost);
+                Cert(token, "c", 0, peer);
+                tray.Call("autoRegActiveX");
+                Assert.Null(Registry.CurrentUser.OpenSubKey(Resource.ASCLIENT_REGKEY)); // two slots: no single pair
+
+                SlotDataNode blank = Tray.Slots[1];
+                Tray.Slots.RemoveSlot(blank.ModuleNode, blank.Slot);
+                try { tray.Call("autoRegActiveX"); }
+                finally { Tray.Slots.AddNewOnly(blank.ModuleNode, blank.Slot); }
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(Resource.ASCLIENT_REGKEY))
+                {
+                    Assert.Equal(new object[] { 0, key.SerialNumber, key.Thumbprint, 1, cert.SerialNumber, cert.Thumbprint },
+                        new[] { Resource.REGKEY_VALUE_SILENT, Resource.REGKEY_VALUE_SIGNCERTNUM, Resource.REGKEY_VALUE_SIGNCERTTHUMB,
+                                Resource.REGKEY_VALUE_ENCRYPT, Resource.REGKEY_VALUE_CRYPTCERTNUM, Resource.REGKEY_VALUE_CRYPTCERTTHUMB }.Select(v => rk.GetValue(v)));
+                }
+            });
+        }
+
+        [Fact]
+        public void T12_WriteKeyPairPutsTheEncryptedPairOnAWritableToken()
+        {
+            const string cont = "le-cont-1", prov = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider";
+            string b64 = Convert.ToBase64String(Gost);
+            var handler = (TokenIpcFuncHandler.WriteKeyPairDelegate)Delegate.CreateDelegate(typeof(TokenIpcFuncHandler.WriteKeyPairDelegate),
+                tray.Program, typeof(Main).GetMethod("WriteKeyPair", BindingFlags.Instance | BindingFlags.NonPublic));
+            var ipc = new Styx.Token.Interfaces.CTokenIPC();
+            TokenIpcFuncHandler.WriteKeyPairEvent += handler;
+            try
+            {
+                Assert.Equal(0x80090027u, ipc.WriteKeyPair(false, 75, 1, cont, prov, "not Base64!"));
+                Assert.Equal(0x80090011u, ipc.WriteKeyPair(false, 75, 1, cont, prov, b64)); // no token may be written
+                Pull();
+                Assert.Equal(0x80090011u, ipc.WriteKeyPair(false, 75, 1, cont, prov, b64)); // no token at all
+                TokenIn(true);
+
+                Licensed(token =>
+                {
+                    token.m_bLCKW = true;
+                    byte[] serial = StyxUtils.SxUtils.HexStringToByteArray(token.TokenSerial);
+                    foreach (bool machine in new[] { false, true })
+                    {
+                        uint spec = machine ? 2u : 1u;
+                        Assert.Equal(0u, ipc.WriteKeyPair(machine, 75, spec, cont, prov, b64));
+                        string label = ((machine ? "ELK" : "ECK") + GostName).PadRight(32, '\0');
+                        token.Session.FindObjectsInit(new List<ObjectAttribute> { new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_DATA), new ObjectAttribute(CKA.CKA_LABEL, label) });
+                        List<ObjectHandle> found = token.Session.FindObjects(10);
+                        token.Session.FindObjectsFinal();
+                        ObjectHandle obj = Assert.Single(found);
+                        List<ObjectAttribute> a = token.Session.GetAttributeValue(obj, new List<CKA> { CKA.CKA_PRIVATE, CKA.CKA_MODIFIABLE, CKA.CKA_VALUE });
+                        // Main's session is logged in as the user, who may destroy the object again.
+                        ((Net.Pkcs11Interop.HighLevelAPI.ISession)typeof(Session).GetField("m_session", BindingFlags.Instance | BindingFlags.NonPublic)
+                            .GetValue(token.Session)).DestroyObject(obj.Handle);
+                        Assert.Equal(new byte[] { 1 }, a[0].GetValueAsByteArray());
+                        Assert.Equal(new byte[] { 0 }, a[1].GetValueAsByteArray());
+
+                        // The cipher is its own inverse: the token's key for the same type, serial and store opens it.
+                        byte[] value = a[2].GetValueAsByteArray(), blob = new byte[value.Length];
+                        Assert.Equal(0u, CNGUnsafe.SxU_MemBufToTokenEncMem(token.TokenTypeID, serial, (uint)serial.Length, value, blob, (uint)value.Length, machine ? 1 : 0));
+                        Assert.NotEqual(value.Take(32), blob.Take(32));
+                        Assert.Equal("SXPF", Encoding.ASCII.GetString(blob, 0, 4));
+                        Assert.Equal(new uint[] { 1, 75, spec, machine ? 1u : 0u, (uint)Gost.Length, (uint)cont.Length, (uint)prov.Length },
+                            Enumerable.Range(1, 7).Select(i => BitConverter.ToUInt32(blob, 4 * i)));
+                        Assert.Equal(Gost, blob.Skip(32).Take(Gost.Length));
+                        Assert.Equal(cont + prov, Encoding.UTF8.GetString(blob, 32 + Gost.Length, cont.Length + prov.Length));
+                    }
+                });
+            }
+            finally
+            {
+                TokenIpcFuncHandler.WriteKeyPairEvent -= handler;
+            }
+        }
+    }
+}
