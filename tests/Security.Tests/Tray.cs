@@ -42,6 +42,7 @@ namespace Security.Tests
         public Main Program { get; private set; }
         public Control Ui { get; private set; }
         public readonly Thread UiThread;
+        private readonly ManualResetEvent runLoop = new ManualResetEvent(false);
 
         public Tray()
         {
@@ -60,8 +61,9 @@ namespace Security.Tests
             Run("ln", "-sf hotplug-pkcs11.so '" + Path.Combine(bin, "\\eTPKCS11.dll") + "'");
             Environment.CurrentDirectory = bin;
 
-            // As Program.Main does: the program's message loop, on a thread of its own that is the
-            // first to use WinForms (Mono posts Application.Exit's quit to that thread).
+            // As Program.Main does, on a thread of its own that is the first to use WinForms (Mono
+            // posts Application.Exit's quit to that thread). Its message loop starts only for the
+            // exit: under Mono, Xlib calls from a module thread that race the loop can crash.
             System.Threading.Tasks.Task login = null, advice = null;
             var started = new ManualResetEvent(false);
             UiThread = new Thread(() =>
@@ -72,6 +74,7 @@ namespace Security.Tests
                 advice = AnswerMessage(DialogResult.OK);
                 Program = new Main();
                 started.Set();
+                runLoop.WaitOne();
                 Application.Run(Program);
             });
             UiThread.SetApartmentState(ApartmentState.STA);
@@ -80,6 +83,11 @@ namespace Security.Tests
             Assert.True(started.WaitOne(TimeSpan.FromMinutes(1)));
             login.Wait();
             advice.Wait();
+        }
+
+        public void RunMessageLoop()
+        {
+            runLoop.Set();
         }
 
         public void Dispose()

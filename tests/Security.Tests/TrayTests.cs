@@ -197,6 +197,7 @@ namespace Security.Tests
         public void T99_ExitAsksThenEndsAfterEjectingAllTokens()
         {
             // "Выход" clicked on the program's own thread, as the menu does.
+            tray.RunMessageLoop();
             int from = Tray.LogText().Length;
             var no = Tray.AnswerMessage(DialogResult.No);
             var click = System.Threading.Tasks.Task.Run(() => tray.Ui.Invoke(new Action(() => tray.Call("CloseMenuItem_Click", null, EventArgs.Empty))));
