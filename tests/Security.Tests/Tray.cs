@@ -186,9 +186,15 @@ namespace Security.Tests
             typeof(Main).GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).Invoke(Program, arguments);
         }
 
+        /// <summary>
+        /// The log as it stands; read letting Main go on writing it (under Mono a reader that
+        /// shares reading only makes a writer's open fail, and Main drops that line).
+        /// </summary>
         public static string LogText()
         {
-            return File.ReadAllText(Log);
+            using (var stream = new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+                return reader.ReadToEnd();
         }
 
         /// <summary>
