@@ -22,11 +22,8 @@ namespace AllaNex
         [DllImport("bcrypt.dll")]
         public static extern UInt32 BCryptCloseAlgorithmProvider(IntPtr hAlgorithm, UInt32 dwFlags);
 
-        [DllImport("bcrypt.dll", CharSet = CharSet.Unicode, EntryPoint = "BCryptGetProperty")]
-        private static extern UInt32 BCryptGetAlgProperty(SafeBCryptAlgorithmHandle hObject, String pszProperty, byte[] pbOutput, Int32 cbOutput, ref Int32 pcbResult, UInt32 dwFlags);
-
-        [DllImport("bcrypt.dll", CharSet = CharSet.Unicode, EntryPoint = "BCryptGetProperty")]
-        private static extern UInt32 BCryptGetHashProperty(SafeBCryptHashHandle hObject, String pszProperty, byte[] pbOutput, Int32 cbOutput, ref Int32 pcbResult, UInt32 dwFlags);
+        [DllImport("bcrypt.dll", CharSet = CharSet.Unicode)]
+        private static extern UInt32 BCryptGetProperty(SafeHandle hObject, String pszProperty, byte[] pbOutput, Int32 cbOutput, ref Int32 pcbResult, UInt32 dwFlags);
 
         [DllImport("bcrypt.dll")]
         public static extern UInt32 BCryptCreateHash(SafeBCryptAlgorithmHandle hAlgorithm, ref SafeBCryptHashHandle phHash, IntPtr pbHashObject, UInt32 cbHashObject, IntPtr pbSecret, UInt32 cbSecret, UInt32 dwFlags);
@@ -40,29 +37,33 @@ namespace AllaNex
         [DllImport("bcrypt.dll")]
         public static extern UInt32 BCryptDestroyHash(IntPtr hHash);
 
-        public static Int32 GetInt32AlgProperty(SafeBCryptAlgorithmHandle hAlgorithm, String szProperty)
+        /// <summary>
+        /// A 4-byte property of an algorithm or hash object; a non-zero status is thrown as eight
+        /// hex digits.
+        /// </summary>
+        private static Int32 GetInt32Property(SafeHandle hObject, String szProperty)
         {
             byte[] value = new byte[4];
             Int32 cbResult = 0;
-            UInt32 dwStatus = BCryptGetAlgProperty(hAlgorithm, szProperty, value, value.Length, ref cbResult, 0);
+            UInt32 dwStatus = BCryptGetProperty(hObject, szProperty, value, value.Length, ref cbResult, 0);
             if (dwStatus != (UInt32)ECNGStatus.STATUS_SUCCESS)
                 throw new Exception(dwStatus.ToString("X8"));
             return BitConverter.ToInt32(value, 0);
+        }
+
+        public static Int32 GetInt32AlgProperty(SafeBCryptAlgorithmHandle hAlgorithm, String szProperty)
+        {
+            return GetInt32Property(hAlgorithm, szProperty);
         }
 
         public static UInt32 GetUInt32AlgProperty(SafeBCryptAlgorithmHandle hAlgorithm, String szProperty)
         {
-            return (UInt32)GetInt32AlgProperty(hAlgorithm, szProperty);
+            return (UInt32)GetInt32Property(hAlgorithm, szProperty);
         }
 
         public static Int32 GetInt32HashProperty(SafeBCryptHashHandle hHash, String szProperty)
         {
-            byte[] value = new byte[4];
-            Int32 cbResult = 0;
-            UInt32 dwStatus = BCryptGetHashProperty(hHash, szProperty, value, value.Length, ref cbResult, 0);
-            if (dwStatus != (UInt32)ECNGStatus.STATUS_SUCCESS)
-                throw new Exception(dwStatus.ToString("X8"));
-            return BitConverter.ToInt32(value, 0);
+            return GetInt32Property(hHash, szProperty);
         }
         #endregion
 
