@@ -62,33 +62,29 @@ namespace Styx.Token.UserManager
 
         private void btnSignAS_Click(object sender, EventArgs e)
         {
-            try
-            {
-                using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(Resource.ASCLIENT_REGKEY))
-                {
-                    rk.SetValue(Resource.REGKEY_VALUE_SIGNCERTNUM, tbCertNum.Text);
-                    rk.SetValue(Resource.REGKEY_VALUE_SIGNCERTTHUMB, tbFingerprint.Text);
-                    rk.SetValue(Resource.REGKEY_VALUE_SILENT, cbMode.Checked ? 1 : 0, RegistryValueKind.DWord);
-                }
-                MessageBox.Show("Сертификат установлен для подписи в АС клиенте.", "TorraVio", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show("Ошибка записи в реестр: " + ex.Message, "TorraVio", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
+            SetAsClientCertificate(Resource.REGKEY_VALUE_SIGNCERTNUM, Resource.REGKEY_VALUE_SIGNCERTTHUMB, Resource.REGKEY_VALUE_SILENT, "подписи");
         }
 
         private void btnCipherAS_Click(object sender, EventArgs e)
+        {
+            SetAsClientCertificate(Resource.REGKEY_VALUE_CRYPTCERTNUM, Resource.REGKEY_VALUE_CRYPTCERTTHUMB, Resource.REGKEY_VALUE_ENCRYPT, "шифрования");
+        }
+
+        /// <summary>
+        /// Writes the shown certificate's serial and thumbprint, and cbMode as the mode flag, under
+        /// the AS client's registry key.
+        /// </summary>
+        private void SetAsClientCertificate(string numValue, string thumbValue, string modeValue, string purpose)
         {
             try
             {
                 using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(Resource.ASCLIENT_REGKEY))
                 {
-                    rk.SetValue(Resource.REGKEY_VALUE_CRYPTCERTNUM, tbCertNum.Text);
-                    rk.SetValue(Resource.REGKEY_VALUE_CRYPTCERTTHUMB, tbFingerprint.Text);
-                    rk.SetValue(Resource.REGKEY_VALUE_ENCRYPT, cbMode.Checked ? 1 : 0, RegistryValueKind.DWord);
+                    rk.SetValue(numValue, tbCertNum.Text);
+                    rk.SetValue(thumbValue, tbFingerprint.Text);
+                    rk.SetValue(modeValue, cbMode.Checked ? 1 : 0, RegistryValueKind.DWord);
                 }
-                MessageBox.Show("Сертификат установлен для шифрования в АС клиенте.", "TorraVio", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show("Сертификат установлен для " + purpose + " в АС клиенте.", "TorraVio", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
