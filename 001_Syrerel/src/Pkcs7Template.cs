@@ -231,7 +231,8 @@ public class Pkcs7Template
             if (scard != null && tokenType == "CBS")
             {
                 // One APDU with class byte 0x80 both sends the hash and returns the signature. The
-                // loop is bounded by sha256.Length but copies attrHash, and both are 32 bytes.
+                // loop is bounded by sha256.Length but copies attrHash, and both are 32 bytes. This
+                // card takes the digest in reversed byte order, so attrHash is copied from its end.
                 byte[] rspBuf = new byte[128];
                 int rspLen = rspBuf.Length;
                 int cmdOffset = 5;
@@ -246,7 +247,7 @@ public class Pkcs7Template
                 int counter = 0;
                 for (int i = cmdOffset; i < sha256.Length + cmdOffset; i++)
                 {
-                    Buffer.SetByte(cmdBuf, i, attrHash[counter]);
+                    Buffer.SetByte(cmdBuf, i, attrHash[attrHash.Length - 1 - counter]);
                     counter = counter + 1;
                 }
 

@@ -62,13 +62,27 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void BootstrapHasRunOnceCngIsUsed()
+        public void BootstrapHasRunOnceCngIsUsedAndLoadsTheLibrariesItFinds()
         {
             using (var hash = new SxHashAlgorithm(Gost94, Provider))
                 hash.GetHash(new byte[0]);
 
             FieldInfo flag = typeof(StyxCngBootstrap).GetField("_flag", BindingFlags.NonPublic | BindingFlags.Static);
             Assert.Equal(1, (int)flag.GetValue(null));
+
+            // A library that nothing else loads, put among the candidates, is mapped by LoadLibrary.
+            string candidate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StyxCpB.dll");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LoadLibrary.so"), candidate, true);
+            try
+            {
+                flag.SetValue(null, 0);
+                StyxCngBootstrap.EnsureStyxExtLoadedBeforeCng();
+                Assert.Contains(File.ReadAllLines("/proc/self/maps"), line => line.EndsWith("/StyxCpB.dll"));
+            }
+            finally
+            {
+                File.Delete(candidate);
+            }
         }
 
         [Fact]

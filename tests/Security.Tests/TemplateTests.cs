@@ -132,7 +132,7 @@ namespace Security.Tests
         private static byte[] Generate7(bool root, byte[] message, string tokenType, string file)
         {
             var cert = new AllaNex.X509Certificates.X509Certificate2(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "gost2001.cer")));
-            var card = tokenType == "BST" ? new GS.SCard.WinSCard(DevicePrivateKey) : null;
+            var card = tokenType == "BST" || tokenType == "CBS" ? new GS.SCard.WinSCard(DevicePrivateKey) : null;
             var baik = tokenType == "BAIK" ? new BAIKToken.BAIKTokenBase(DevicePrivateKey) : null;
             return root ? global::Pkcs7Template.Generate(message, cert, card, tokenType, file, baik)
                 : Syrerel.Libraries.Pkcs7Template.Generate(message, cert, card, tokenType, file, baik);
@@ -141,9 +141,11 @@ namespace Security.Tests
         [Theory]
         [InlineData(false, "", 20)]
         [InlineData(false, "BST", 300)]
+        [InlineData(false, "CBS", 20)]
         [InlineData(false, "BAIK", 200)]
         [InlineData(true, "", 200)]
         [InlineData(true, "BST", 20)]
+        [InlineData(true, "CBS", 200)]
         [InlineData(true, "BAIK", 300)]
         public void SignedMessageHoldsMessageCertificateAndSignature(bool root, string tokenType, int length)
         {

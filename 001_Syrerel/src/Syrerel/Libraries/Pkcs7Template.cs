@@ -240,7 +240,8 @@ namespace Syrerel.Libraries
                 int _buf_len = _buf.Length;
                 int cc = 5;
                 // The length is taken from HashValue, but the loop copies hashToSign. Both are 32
-                // bytes, so the APDU body is still the attribute hash.
+                // bytes. This card takes the digest in reversed byte order, so the loop copies the
+                // attribute hash from its last byte.
                 Byte[] _arInputData = new Byte[HashValue.Length + cc];
 
                 Helpers.SetBytes(0x80, _arInputData, 0);
@@ -252,7 +253,7 @@ namespace Syrerel.Libraries
                 int k = 0;
                 for (int i = cc; i < HashValue.Length + cc; i++)
                 {
-                    Buffer.SetByte(_arInputData, i, hashToSign[k]);
+                    Buffer.SetByte(_arInputData, i, hashToSign[hashToSign.Length - 1 - k]);
                     k++;
                 }
 
