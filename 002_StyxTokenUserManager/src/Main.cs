@@ -26,6 +26,7 @@ namespace Styx.Token.UserManager
 		private static readonly object _lckMenu = new object();
 		private static readonly object _lckModuleLoad = new object();
 		private static NotifyIcon m_tray;
+		private static SynchronizationContext m_uiContext;
         // Modules
         //
         private static Dictionary<string, string> modulesHash = new Dictionary<string, string>() {
@@ -44,6 +45,7 @@ namespace Styx.Token.UserManager
 		{
 			Application.ApplicationExit += new EventHandler(this.OnApplicationExit);
 			InitializeComponent();
+			m_uiContext = SynchronizationContext.Current;
 			LogReset();
       		InitializeModules();
             InitServerIPC();
@@ -916,6 +918,13 @@ namespace Styx.Token.UserManager
 		
 		private void refreshMenuItems()
 		{
+            // The menu is built on the program's own thread: under Mono a menu created on a module
+            // thread never opens. Post, not Send: the constructor waits on the module threads.
+            if (SynchronizationContext.Current != m_uiContext)
+            {
+                m_uiContext.Post(delegate { this.refreshMenuItems(); }, null);
+                return;
+            }
             LogString("refreshMenuItem Enter");
             try
             {

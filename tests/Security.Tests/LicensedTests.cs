@@ -96,7 +96,7 @@ namespace Security.Tests
                     s.m_ListKeys.Clear(); s.m_ListKeyCodes.Clear(); s.m_ListKeyRaw.Clear();
                     s.m_ListCerts.Clear(); s.m_ListCertCodes.Clear(); s.m_ListCertRaw.Clear();
                 }
-                tray.Call("refreshMenuItems");
+                tray.Refresh();
                 string key = Resource.ASCLIENT_REGKEY;
                 Registry.CurrentUser.DeleteSubKeyTree(key.Substring(0, key.LastIndexOf('\\')), false);
             }
@@ -142,7 +142,7 @@ namespace Security.Tests
                 foreach (uint code in new uint[] { 0, 80, 2148081669, 5 })
                     Cert(token, "c" + code, code, Gost);
                 token.m_bLCKW = true;
-                tray.Call("refreshMenuItems");
+                tray.Refresh();
                 var root = (ToolStripMenuItem)Tray.TrayIcon.ContextMenuStrip.Items[0];
                 var items = root.DropDownItems.Cast<ToolStripItem>().ToList();
                 Assert.Equal(new[] { "Ключ", "80090016: Чужой", "c0", "c80", "c2148081669", "00000005: c5", "-", "Автодозапись разрешена", "Сменить PIN" },
@@ -155,13 +155,13 @@ namespace Security.Tests
                 Assert.True(Tray.SameIcon(Resource.tknDiff, Tray.TrayIcon.Icon)); // the blank slot has no licence
 
                 Tray.Slots[1].m_bAFRL = true;
-                tray.Call("refreshMenuItems");
+                tray.Refresh();
                 Assert.True(Tray.SameIcon(Resource.tknOk, Tray.TrayIcon.Icon));
 
                 token.m_ListKeys.Clear(); token.m_ListKeyCodes.Clear(); token.m_ListKeyRaw.Clear();
                 token.m_ListCerts.Clear(); token.m_ListCertCodes.Clear(); token.m_ListCertRaw.Clear();
                 token.m_bLCKW = false;
-                tray.Call("refreshMenuItems");
+                tray.Refresh();
                 root = (ToolStripMenuItem)Tray.TrayIcon.ContextMenuStrip.Items[0];
                 Assert.Equal(new[] { "Сменить PIN" }, root.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
                 Assert.True(Tray.SameIcon(Resource.tknEmpty, Tray.TrayIcon.Icon));

@@ -42,7 +42,6 @@ namespace Security.Tests
         public Main Program { get; private set; }
         public Control Ui { get; private set; }
         public readonly Thread UiThread;
-        private readonly ManualResetEvent runLoop = new ManualResetEvent(false);
 
         public Tray()
         {
@@ -62,8 +61,7 @@ namespace Security.Tests
             Environment.CurrentDirectory = bin;
 
             // As Program.Main does, on a thread of its own that is the first to use WinForms (Mono
-            // posts Application.Exit's quit to that thread). Its message loop starts only for the
-            // exit: under Mono, Xlib calls from a module thread that race the loop can crash.
+            // posts Application.Exit's quit to that thread).
             System.Threading.Tasks.Task login = null, advice = null;
             var started = new ManualResetEvent(false);
             UiThread = new Thread(() =>
@@ -74,7 +72,6 @@ namespace Security.Tests
                 advice = AnswerMessage(DialogResult.OK);
                 Program = new Main();
                 started.Set();
-                runLoop.WaitOne();
                 Application.Run(Program);
             });
             UiThread.SetApartmentState(ApartmentState.STA);
@@ -85,9 +82,12 @@ namespace Security.Tests
             advice.Wait();
         }
 
-        public void RunMessageLoop()
+        /// <summary>
+        /// Main's refreshMenuItems, run on the program's thread.
+        /// </summary>
+        public void Refresh()
         {
-            runLoop.Set();
+            Ui.Invoke(new Action(() => Call("refreshMenuItems")));
         }
 
         public void Dispose()

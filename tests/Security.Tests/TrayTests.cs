@@ -40,12 +40,12 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Waits until Main has rebuilt the menu and set the icon for count slots (the icon is set
-        /// after the count is logged).
+        /// Waits until Main has rebuilt the menu on its own thread and set the icon for count slots
+        /// (the icon is set after the count is logged).
         /// </summary>
         private static void WaitRefresh(int from, int count)
         {
-            string line = "m_slotDataList.Count: " + count;
+            string line = "main : m_slotDataList.Count: " + count;
             Tray.WaitLog(from, line);
             Tray.WaitLog(Tray.LogText().IndexOf(line, from, StringComparison.Ordinal), "refreshMenuItem Exit");
         }
@@ -197,7 +197,6 @@ namespace Security.Tests
         public void T99_ExitAsksThenEndsAfterEjectingAllTokens()
         {
             // "Выход" clicked on the program's own thread, as the menu does.
-            tray.RunMessageLoop();
             int from = Tray.LogText().Length;
             var no = Tray.AnswerMessage(DialogResult.No);
             var click = System.Threading.Tasks.Task.Run(() => tray.Ui.Invoke(new Action(() => tray.Call("CloseMenuItem_Click", null, EventArgs.Empty))));
