@@ -15,6 +15,11 @@
  * pin-<type as 8 hex digits>-<serial in hex>, mode 0600, holding
  *     "SXP1" | IV (16 bytes) | AES-256-CTR(K_pin, IV, PIN)      (PIN 1..256 bytes)
  *
+ * Styx_SetECKV / Styx_SetECRV open the value of a token's key pair object (ECK, or ELK with
+ * localMachine 1) or certificate object (ECR, or ELR) with the token-bound cipher, the inverse of
+ * SxU_MemBufToTokenEncMem: a key pair is the blob below, whose certificate is handed back; a
+ * certificate is DER. A value that does not open so gives NTE_BAD_DATA. Nothing is registered.
+ *
  * SxU_CerPairToStyxPfx blob, all u32 little-endian:
  *     0  "SXPF"         4  version = 1     8  provType      12 keySpec
  *     16 localMachine   20 cbCert          24 cbContName    28 cbProvName
@@ -38,6 +43,7 @@
 #define NTE_BUFFER_TOO_SMALL  0x80090028u
 #define NTE_FAIL              0x80090020u
 #define NTE_NO_MEMORY         0x8009000Eu
+#define NTE_BAD_DATA          0x80090005u
 #define CRYPT_E_NOT_FOUND     0x80092004u
 #define CRYPT_E_ASN1_BADTAG   0x8009310Bu
 
@@ -370,5 +376,59 @@ uint32_t SxU_CerPairToStyxPfx(const uint8_t *cert, uint32_t cbCert, const char *
         memcpy(out + 32 + cbCert, contName, cbCont);
     if (cbProv > 0)
         memcpy(out + 32 + cbCert + cbCont, provName, cbProv);
+    return 0;
+}
+
+/* ---- Key pair and certificate objects of a token ---- */
+
+static uint32_t get_u32(const uint8_t *p)
+{
+    return p[0] | (uint32_t)p[1] << 8 | (uint32_t)p[2] << 16 | (uint32_t)p[3] << 24;
+}
+
+/* The certificate of the key pair blob in data (cbData bytes, encrypted for the token) into
+ * rawCert (cbData bytes at least), its length into *pcbRawCert. */
+uint32_t Styx_SetECKV(uint32_t tokenType, const uint8_t *serial, uint32_t cbSerial,
+                      const uint8_t *data, uint32_t cbData, int32_t pid,
+                      uint8_t *rawCert, uint32_t *pcbRawCert, int32_t localMachine)
+{
+    uint8_t *blob;
+    uint32_t rc, cbCert;
+
+    (void)pid;
+    if (data == NULL || rawCert == NULL || pcbRawCert == NULL || cbData == 0)
+        return NTE_INVALID_PARAMETER;
+    if ((blob = malloc(cbData)) == NULL)
+        return NTE_NO_MEMORY;
+    rc = SxU_MemBufToTokenEncMem(tokenType, serial, cbSerial, data, blob, cbData, localMachine);
+    if (rc == 0) {
+        cbCert = cbData >= 32 ? get_u32(blob + 20) : 0;
+        if (cbData < 32 || memcmp(blob, PFX_MAGIC, 4) != 0 || get_u32(blob + 4) != 1
+            || 32 + (uint64_t)cbCert + get_u32(blob + 24) + get_u32(blob + 28) > cbData) {
+            rc = NTE_BAD_DATA;
+        } else {
+            memcpy(rawCert, blob + 32, cbCert);
+            *pcbRawCert = cbCert;
+        }
+    }
+    OPENSSL_cleanse(blob, cbData);
+    free(blob);
+    return rc;
+}
+
+/* The certificate in data (cbData bytes, encrypted for the token) into rawCert, same length. */
+uint32_t Styx_SetECRV(uint32_t tokenType, const uint8_t *serial, uint32_t cbSerial,
+                      const uint8_t *data, uint32_t cbData, uint8_t *rawCert, int32_t localMachine)
+{
+    X509 *x;
+    uint32_t rc;
+
+    if (data == NULL || rawCert == NULL)
+        return NTE_INVALID_PARAMETER;
+    if ((rc = SxU_MemBufToTokenEncMem(tokenType, serial, cbSerial, data, rawCert, cbData, localMachine)) != 0)
+        return rc;
+    if ((x = decode_cert(rawCert, cbData)) == NULL)
+        return NTE_BAD_DATA;
+    X509_free(x);
     return 0;
 }

@@ -25,8 +25,10 @@ namespace Security.Tests
 {
     /// <summary>
     /// The licensed jobs (T6-T12). The licence stand-in always refuses, so each test begins behind
-    /// the check: it leaves token 0 as the licensed path would (m_bAFRL, the lists, m_bLCKW) and
-    /// drives Main's own methods from there; Licensed() puts every slot back as the refusal leaves it.
+    /// the check: T06 sets token 0's m_bAFRL while the login dialog is up, so Main's insert reads the
+    /// token's own objects; the others leave token 0 as the licensed path would (m_bAFRL, the lists,
+    /// m_bLCKW) and drive Main's own methods from there. Licensed() puts every slot back as the
+    /// refusal leaves it.
     /// </summary>
     public partial class TrayTests
     {
@@ -118,12 +120,19 @@ namespace Security.Tests
 
         /// <summary>
         /// Plugs the token in; Main logs in by the stored PIN, or by the dialog (answered with the
-        /// default PIN, then its advice) when byDialog. Returns the log of the insert.
+        /// default PIN, then its advice) when byDialog. With licence, the token's m_bAFRL is set
+        /// while the dialog is up, and the licence's refusal leaves it set. Returns the log of the insert.
         /// </summary>
-        private static string TokenIn(bool byDialog)
+        private static string TokenIn(bool byDialog, bool licence = false)
         {
             int from = Tray.LogText().Length;
-            Task login = byDialog ? Tray.Answer<LoginForm>(f => { f.tbPassword.Text = Tray.Pin; f.DialogResult = DialogResult.OK; }) : null;
+            Task login = byDialog ? Tray.Answer<LoginForm>(f =>
+            {
+                for (int i = 0; licence && i < Tray.Slots.Count; i++)
+                    Tray.Slots[i].m_bAFRL |= Tray.Slots[i].TokenSerial == f.lblTokenSerial.Text;
+                f.tbPassword.Text = Tray.Pin;
+                f.DialogResult = DialogResult.OK;
+            }) : null;
             Task advice = byDialog ? Tray.AnswerMessage(DialogResult.OK) : null;
             Plug(from);
             if (byDialog)
@@ -132,35 +141,95 @@ namespace Security.Tests
             return Tray.LogText().Substring(from);
         }
 
-        [Fact]
-        public void T06_MenuShowsLicensedKeysCertificatesAndWritePermission()
+        /// <summary>
+        /// Main's session on the token, logged in as the user, who may destroy its objects.
+        /// </summary>
+        private static Net.Pkcs11Interop.HighLevelAPI.ISession UserSession(SlotDataNode token)
         {
+            return (Net.Pkcs11Interop.HighLevelAPI.ISession)typeof(Session).GetField("m_session", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(token.Session);
+        }
+
+        /// <summary>
+        /// Runs body with TorraVio's IPC object, its WriteKeyPair handed on to Main as the server does.
+        /// </summary>
+        private void Ipc(Action<Styx.Token.Interfaces.CTokenIPC> body)
+        {
+            var handler = (TokenIpcFuncHandler.WriteKeyPairDelegate)Delegate.CreateDelegate(typeof(TokenIpcFuncHandler.WriteKeyPairDelegate),
+                tray.Program, typeof(Main).GetMethod("WriteKeyPair", BindingFlags.Instance | BindingFlags.NonPublic));
+            TokenIpcFuncHandler.WriteKeyPairEvent += handler;
+            try { body(new Styx.Token.Interfaces.CTokenIPC()); }
+            finally { TokenIpcFuncHandler.WriteKeyPairEvent -= handler; }
+        }
+
+        [Fact]
+        public void T06_MenuShowsTheKeysAndCertificatesMainReadsFromTheToken()
+        {
+            byte[] peer = Issue("peer", DateTime.Now.AddYears(1));
+            string pair = GostName.PadRight(29, '\0'); // WriteKeyPair pads the label to 32 bytes
             Licensed(token =>
             {
-                Key(token, "Ключ", 0, Gost);
-                Key(token, "Чужой", 0x80090016, Gost);
-                foreach (uint code in new uint[] { 0, 80, 2148081669, 5 })
-                    Cert(token, "c" + code, code, Gost);
+                byte[] serial = StyxUtils.SxUtils.HexStringToByteArray(Serial), encrypted = new byte[peer.Length];
+                Assert.Equal(0u, CNGUnsafe.SxU_MemBufToTokenEncMem(token.TokenTypeID, serial, (uint)serial.Length, peer, encrypted, (uint)peer.Length, 0));
                 token.m_bLCKW = true;
-                tray.Refresh();
-                var root = (ToolStripMenuItem)Tray.TrayIcon.ContextMenuStrip.Items[0];
-                var items = root.DropDownItems.Cast<ToolStripItem>().ToList();
-                Assert.Equal(new[] { "Ключ", "80090016: Чужой", "c0", "c80", "c2148081669", "00000005: c5", "-", "Автодозапись разрешена", "Сменить PIN" },
-                    items.Select(i => i is ToolStripSeparator ? "-" : i.Text));
-                var images = new[] { Resource.stateKey, Resource.stateBadKey, Resource.stateCert, Resource.stateCert, Resource.stateCert, Resource.stateBadCert };
-                for (int i = 0; i < images.Length; i++)
-                    Assert.True(Tray.SameImage(images[i], items[i].Image), items[i].Text);
-                Assert.Equal(new object[] { "0:0", "0:1", "0:0", "0:3", "0" }, new[] { 0, 1, 2, 5, 8 }.Select(i => items[i].Tag));
-                Assert.True(Tray.SameImage(Resource.stateLic, root.Image));
-                Assert.True(Tray.SameIcon(Resource.tknDiff, Tray.TrayIcon.Icon)); // the blank slot has no licence
+                Ipc(ipc =>
+                {
+                    foreach (bool machine in new[] { false, true })
+                        Assert.Equal(0u, ipc.WriteKeyPair(machine, 75, 1, "cont", "prov", Convert.ToBase64String(Gost)));
+                });
+                foreach (var o in new[] { Tuple.Create("ECRpeer", encrypted), Tuple.Create("ECKbad", Gost), Tuple.Create("ECRbad", Gost) })
+                    token.Session.CreateObject(new List<ObjectAttribute> { new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_DATA), new ObjectAttribute(CKA.CKA_TOKEN, true),
+                        new ObjectAttribute(CKA.CKA_PRIVATE, true), new ObjectAttribute(CKA.CKA_LABEL, o.Item1), new ObjectAttribute(CKA.CKA_VALUE, o.Item2) });
+                Pull();
+                TokenIn(true, true);
+                token = Tray.Slots[0];
+                ToolStripMenuItem root;
+                try
+                {
+                    // Main's own lists, in the token's order: a pair opens to its certificate, a
+                    // value that does not open gets a code, and the bad key no certificate.
+                    Func<string, uint, byte[], string> entry = (n, c, r) => n + (c == 0 ? ": " + Convert.ToBase64String(r) : ": refused, " + r.Length);
+                    Assert.Equal(new[] { entry("LM|" + pair, 0, Gost), entry(pair, 0, Gost), entry("bad", 1, new byte[0]) },
+                        token.m_ListKeys.Select((k, j) => entry(k, token.m_ListKeyCodes[j], token.m_ListKeyRaw[j])).OrderBy(e => e, StringComparer.Ordinal));
+                    Assert.Equal(new[] { entry("bad", 1, Gost), entry("peer", 0, peer) },
+                        token.m_ListCerts.Select((c, j) => entry(c, token.m_ListCertCodes[j], token.m_ListCertRaw[j])).OrderBy(e => e, StringComparer.Ordinal));
 
+                    token.m_bLCKW = true;
+                    tray.Refresh();
+                    root = (ToolStripMenuItem)Tray.TrayIcon.ContextMenuStrip.Items[0];
+                    var items = root.DropDownItems.Cast<ToolStripItem>().ToList();
+                    Func<int, string> key = j => (token.m_ListKeyCodes[j] == 0 ? "" : token.m_ListKeyCodes[j].ToString("X8") + ": ") + token.m_ListKeys[j];
+                    Func<int, string> cert = j => (token.m_ListCertCodes[j] == 0 ? "" : token.m_ListCertCodes[j].ToString("X8") + ": ") + token.m_ListCerts[j];
+                    Assert.Equal(Enumerable.Range(0, 3).Select(key).Concat(Enumerable.Range(0, 2).Select(cert)).Concat(new[] { "-", "Автодозапись разрешена", "Сменить PIN" }),
+                        items.Select(i => i is ToolStripSeparator ? "-" : i.Text));
+                    for (int j = 0; j < 5; j++)
+                    {
+                        bool bad = j < 3 ? token.m_ListKeyCodes[j] != 0 : token.m_ListCertCodes[j - 3] != 0;
+                        System.Drawing.Image image = j < 3 ? (bad ? Resource.stateBadKey : Resource.stateKey) : (bad ? Resource.stateBadCert : Resource.stateCert);
+                        Assert.True(Tray.SameImage(image, items[j].Image), items[j].Text);
+                        Assert.Equal("0:" + (j < 3 ? j : j - 3), items[j].Tag);
+                    }
+                    Assert.Equal("0", items[7].Tag);
+                    Assert.True(Tray.SameImage(Resource.stateLic, root.Image));
+                    Assert.True(Tray.SameIcon(Resource.tknDiff, Tray.TrayIcon.Icon)); // the blank slot has no licence
+
+                    Tray.Slots[1].m_bAFRL = true;
+                    tray.Refresh();
+                    Assert.True(Tray.SameIcon(Resource.tknOk, Tray.TrayIcon.Icon));
+                }
+                finally
+                {
+                    token.Session.FindObjectsInit(new List<ObjectAttribute> { new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_DATA) });
+                    List<ObjectHandle> found = token.Session.FindObjects(255);
+                    token.Session.FindObjectsFinal();
+                    foreach (ObjectHandle o in found)
+                        if (new[] { "ECK", "ELK", "ECR" }.Any(token.Session.GetAttributeValue(o, new List<CKA> { CKA.CKA_LABEL })[0].GetValueAsString().StartsWith))
+                            UserSession(token).DestroyObject(o.Handle);
+                }
+
+                // With nothing on it, the licensed token shows only the PIN change.
+                Pull();
+                TokenIn(true, true);
                 Tray.Slots[1].m_bAFRL = true;
-                tray.Refresh();
-                Assert.True(Tray.SameIcon(Resource.tknOk, Tray.TrayIcon.Icon));
-
-                token.m_ListKeys.Clear(); token.m_ListKeyCodes.Clear(); token.m_ListKeyRaw.Clear();
-                token.m_ListCerts.Clear(); token.m_ListCertCodes.Clear(); token.m_ListCertRaw.Clear();
-                token.m_bLCKW = false;
                 tray.Refresh();
                 root = (ToolStripMenuItem)Tray.TrayIcon.ContextMenuStrip.Items[0];
                 Assert.Equal(new[] { "Сменить PIN" }, root.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
@@ -352,11 +421,7 @@ namespace Security.Tests
         {
             const string cont = "le-cont-1", prov = "Crypto-Pro GOST R 34.10-2001 Cryptographic Service Provider";
             string b64 = Convert.ToBase64String(Gost);
-            var handler = (TokenIpcFuncHandler.WriteKeyPairDelegate)Delegate.CreateDelegate(typeof(TokenIpcFuncHandler.WriteKeyPairDelegate),
-                tray.Program, typeof(Main).GetMethod("WriteKeyPair", BindingFlags.Instance | BindingFlags.NonPublic));
-            var ipc = new Styx.Token.Interfaces.CTokenIPC();
-            TokenIpcFuncHandler.WriteKeyPairEvent += handler;
-            try
+            Ipc(ipc =>
             {
                 Assert.Equal(0x80090027u, ipc.WriteKeyPair(false, 75, 1, cont, prov, "not Base64!"));
                 Assert.Equal(0x80090011u, ipc.WriteKeyPair(false, 75, 1, cont, prov, b64)); // no token may be written
@@ -378,9 +443,7 @@ namespace Security.Tests
                         token.Session.FindObjectsFinal();
                         ObjectHandle obj = Assert.Single(found);
                         List<ObjectAttribute> a = token.Session.GetAttributeValue(obj, new List<CKA> { CKA.CKA_PRIVATE, CKA.CKA_MODIFIABLE, CKA.CKA_VALUE });
-                        // Main's session is logged in as the user, who may destroy the object again.
-                        ((Net.Pkcs11Interop.HighLevelAPI.ISession)typeof(Session).GetField("m_session", BindingFlags.Instance | BindingFlags.NonPublic)
-                            .GetValue(token.Session)).DestroyObject(obj.Handle);
+                        UserSession(token).DestroyObject(obj.Handle);
                         Assert.Equal(new byte[] { 1 }, a[0].GetValueAsByteArray());
                         Assert.Equal(new byte[] { 0 }, a[1].GetValueAsByteArray());
 
@@ -395,11 +458,7 @@ namespace Security.Tests
                         Assert.Equal(cont + prov, Encoding.UTF8.GetString(blob, 32 + Gost.Length, cont.Length + prov.Length));
                     }
                 });
-            }
-            finally
-            {
-                TokenIpcFuncHandler.WriteKeyPairEvent -= handler;
-            }
+            });
         }
     }
 }
