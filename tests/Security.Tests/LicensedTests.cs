@@ -105,7 +105,8 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Calls Main's menu handler, lets act work the dialog it shows, then closes the dialog.
+        /// Calls Main's menu handler on the program's thread, as the menu does, lets act work the
+        /// dialog it shows, then closes the dialog.
         /// </summary>
         private void Dialog<T>(string handler, string tag, Action<T> act) where T : Form
         {
@@ -114,7 +115,7 @@ namespace Security.Tests
                 try { act(f); }
                 finally { if (f.DialogResult == DialogResult.None) f.DialogResult = DialogResult.Cancel; }
             });
-            tray.Call(handler, Item(tag), EventArgs.Empty);
+            tray.Ui.Invoke(new Action(() => tray.Call(handler, Item(tag), EventArgs.Empty)));
             user.Wait();
         }
 
