@@ -4,6 +4,7 @@
  * Syrerel.dll.config maps this one entry of kernel32.dll here.
  */
 #include <dlfcn.h>
+#include <iconv.h>
 #include <stdint.h>
 #include <stdlib.h>
 
@@ -12,31 +13,18 @@ void *LoadLibrary(const uint16_t *fileName)
     size_t n = 0;
     while (fileName[n])
         n++;
-    unsigned char *path = malloc(3 * n + 1), *p = path;
-    if (!path)
-        return NULL;
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = fileName[i];
-        if (c >= 0xD800 && c < 0xDC00 && fileName[i + 1] >= 0xDC00 && fileName[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (fileName[++i] - 0xDC00);
-        if (c < 0x80) {
-            *p++ = c;
-        } else if (c < 0x800) {
-            *p++ = 0xC0 | c >> 6;
-            *p++ = 0x80 | (c & 0x3F);
-        } else if (c < 0x10000) {
-            *p++ = 0xE0 | c >> 12;
-            *p++ = 0x80 | (c >> 6 & 0x3F);
-            *p++ = 0x80 | (c & 0x3F);
-        } else {
-            *p++ = 0xF0 | c >> 18;
-            *p++ = 0x80 | (c >> 12 & 0x3F);
-            *p++ = 0x80 | (c >> 6 & 0x3F);
-            *p++ = 0x80 | (c & 0x3F);
-        }
+    /* A UTF-16 unit takes at most three bytes of UTF-8. */
+    char *in = (char *)fileName, *path = malloc(3 * n + 1), *out = path;
+    size_t inLeft = 2 * n, outLeft = 3 * n;
+    iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
+    void *module = NULL;
+
+    if (path != NULL && cd != (iconv_t)-1 && iconv(cd, &in, &inLeft, &out, &outLeft) != (size_t)-1) {
+        *out = '\0';
+        module = dlopen(path, RTLD_NOW);
     }
-    *p = 0;
-    void *module = dlopen((char *)path, RTLD_NOW);
+    if (cd != (iconv_t)-1)
+        iconv_close(cd);
     free(path);
     return module;
 }

@@ -393,7 +393,7 @@ uint32_t Styx_SetECKV(uint32_t tokenType, const uint8_t *serial, uint32_t cbSeri
                       uint8_t *rawCert, uint32_t *pcbRawCert, int32_t localMachine)
 {
     uint8_t *blob;
-    uint32_t rc, cbCert;
+    uint32_t rc;
 
     (void)pid;
     if (data == NULL || rawCert == NULL || pcbRawCert == NULL || cbData == 0)
@@ -401,15 +401,12 @@ uint32_t Styx_SetECKV(uint32_t tokenType, const uint8_t *serial, uint32_t cbSeri
     if ((blob = malloc(cbData)) == NULL)
         return NTE_NO_MEMORY;
     rc = SxU_MemBufToTokenEncMem(tokenType, serial, cbSerial, data, blob, cbData, localMachine);
+    if (rc == 0 && (cbData < 32 || memcmp(blob, PFX_MAGIC, 4) != 0 || get_u32(blob + 4) != 1
+                    || 32 + (uint64_t)get_u32(blob + 20) + get_u32(blob + 24) + get_u32(blob + 28) > cbData))
+        rc = NTE_BAD_DATA;
     if (rc == 0) {
-        cbCert = cbData >= 32 ? get_u32(blob + 20) : 0;
-        if (cbData < 32 || memcmp(blob, PFX_MAGIC, 4) != 0 || get_u32(blob + 4) != 1
-            || 32 + (uint64_t)cbCert + get_u32(blob + 24) + get_u32(blob + 28) > cbData) {
-            rc = NTE_BAD_DATA;
-        } else {
-            memcpy(rawCert, blob + 32, cbCert);
-            *pcbRawCert = cbCert;
-        }
+        *pcbRawCert = get_u32(blob + 20);
+        memcpy(rawCert, blob + 32, *pcbRawCert);
     }
     OPENSSL_cleanse(blob, cbData);
     free(blob);

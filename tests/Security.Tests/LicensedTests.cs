@@ -143,6 +143,20 @@ namespace Security.Tests
         }
 
         /// <summary>
+        /// The token's data objects, those with the given label only when one is given.
+        /// </summary>
+        private static List<ObjectHandle> DataObjects(SlotDataNode token, string label = null)
+        {
+            var template = new List<ObjectAttribute> { new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_DATA) };
+            if (label != null)
+                template.Add(new ObjectAttribute(CKA.CKA_LABEL, label));
+            token.Session.FindObjectsInit(template);
+            List<ObjectHandle> found = token.Session.FindObjects(255);
+            token.Session.FindObjectsFinal();
+            return found;
+        }
+
+        /// <summary>
         /// Main's session on the token, logged in as the user, who may destroy its objects.
         /// </summary>
         private static Net.Pkcs11Interop.HighLevelAPI.ISession UserSession(SlotDataNode token)
@@ -219,10 +233,7 @@ namespace Security.Tests
                 }
                 finally
                 {
-                    token.Session.FindObjectsInit(new List<ObjectAttribute> { new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_DATA) });
-                    List<ObjectHandle> found = token.Session.FindObjects(255);
-                    token.Session.FindObjectsFinal();
-                    foreach (ObjectHandle o in found)
+                    foreach (ObjectHandle o in DataObjects(token))
                         if (new[] { "ECK", "ELK", "ECR" }.Any(token.Session.GetAttributeValue(o, new List<CKA> { CKA.CKA_LABEL })[0].GetValueAsString().StartsWith))
                             UserSession(token).DestroyObject(o.Handle);
                 }
@@ -439,10 +450,7 @@ namespace Security.Tests
                         uint spec = machine ? 2u : 1u;
                         Assert.Equal(0u, ipc.WriteKeyPair(machine, 75, spec, cont, prov, b64));
                         string label = ((machine ? "ELK" : "ECK") + GostName).PadRight(32, '\0');
-                        token.Session.FindObjectsInit(new List<ObjectAttribute> { new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_DATA), new ObjectAttribute(CKA.CKA_LABEL, label) });
-                        List<ObjectHandle> found = token.Session.FindObjects(10);
-                        token.Session.FindObjectsFinal();
-                        ObjectHandle obj = Assert.Single(found);
+                        ObjectHandle obj = Assert.Single(DataObjects(token, label));
                         List<ObjectAttribute> a = token.Session.GetAttributeValue(obj, new List<CKA> { CKA.CKA_PRIVATE, CKA.CKA_MODIFIABLE, CKA.CKA_VALUE });
                         UserSession(token).DestroyObject(obj.Handle);
                         Assert.Equal(new byte[] { 1 }, a[0].GetValueAsByteArray());
