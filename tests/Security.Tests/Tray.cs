@@ -72,7 +72,14 @@ namespace Security.Tests
                 advice = AnswerMessage(DialogResult.OK);
                 Program = new Main();
                 started.Set();
-                Application.Run(Program);
+                // Mono's X11 driver can go through this thread's timers while a module thread's
+                // dialog starts or stops one of them, and then throws "Collection was modified"
+                // out of the loop: the loop is started again.
+                for (bool running = true; running;)
+                {
+                    try { Application.Run(Program); running = false; }
+                    catch (InvalidOperationException) { }
+                }
             });
             UiThread.SetApartmentState(ApartmentState.STA);
             UiThread.IsBackground = true;
