@@ -8,6 +8,7 @@ using org.bn.coders;
 using org.bn.types;
 using Pkcs10 = Syrerel.Libraries.Pkcs10;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Text;
 using System.Runtime.InteropServices;
@@ -175,7 +176,8 @@ public class Pkcs10Template
         if (pubKey == null)
         {
 
-            string fingerPrint = "AABBCC11223344556677889900CCBBAA";
+            // The key file's protection key comes from the KeyFileFingerPrint setting.
+            string fingerPrint = ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA";
             byte[] bFingerPrint = new byte[16];
             // Only the first 16 bytes of the decoded hex are copied. This needs the string to hold
             // at least 32 hex digits.
@@ -250,7 +252,7 @@ public class Pkcs10Template
 
         if (scard == null && tokenType != "BAIK")
         {
-                String fingerprint = "AABBCC11223344556677889900CCBBAA";
+                String fingerprint = ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA";
                 byte[] bFingerPrint = new byte[16];
                 Array.Copy(Helpers.HexToByteArray(fingerprint), bFingerPrint, 16);
                 sign(Encoding.UTF8.GetBytes(filename + "\0"), bFingerPrint, toBeSigned.ToArray(), (uint)length, signature);
@@ -263,12 +265,11 @@ public class Pkcs10Template
                 case "BST":
                     try
                     {
-                        // A failure here is swallowed. The card is then sent an all-zero digest,
-                        // and no error is raised.
                         hash(toBeSigned.ToArray(), (uint)length, 13, digest);
                     }
                     catch (Exception bstEx)
                     {
+                        throw;
                     }
 
                     byte[] vAllaNex = new byte[128];
@@ -290,17 +291,18 @@ public class Pkcs10Template
                         ddd++;
                     }
 
-                    // The reply to this first command is not examined. The buffer is replaced
-                    // right after, and only the second exchange supplies the signature.
+                    // The reply to this first command must be status 90 00. The buffer is
+                    // replaced right after, and only the second exchange supplies the signature.
                     scard.Transmit(vAllaNex2, vAllaNex2.Length, vAllaNex, ref finLen1);
+                    Helpers.CheckCardReply(vAllaNex, finLen1, 0);
 
                     vAllaNex = new byte[128];
                     finLen1 = vAllaNex.Length;
                     // The last byte, 64, asks for 64 bytes back, and those 64 bytes are copied
-                    // straight into signature. A shorter reply leaves stale zeros, because finLen1
-                    // is never checked.
+                    // into signature once the reply is checked to hold them and status 90 00.
                     byte[] vAllaNex3 = { (byte)0, (byte)7, (byte)0, (byte)0, (byte)0, (byte)0, (byte)64 };
                     scard.Transmit(vAllaNex3, vAllaNex3.Length, vAllaNex, ref finLen1);
+                    Helpers.CheckCardReply(vAllaNex, finLen1, 64);
                     Array.Copy(vAllaNex, 0, signature, 0, 64);
                     break;
 
@@ -334,9 +336,10 @@ public class Pkcs10Template
                         ddd1++;
                     }
 
-                    // The signature is taken from this single reply. Its first 64 bytes are used
-                    // whatever finLen2 reports.
+                    // The signature is taken from this single reply, once it is checked to hold
+                    // 64 bytes and status 90 00.
                     scard.Transmit(vAllaNex4, vAllaNex4.Length, vAllaNex1, ref finLen2);
+                    Helpers.CheckCardReply(vAllaNex1, finLen2, 64);
                     Array.Copy(vAllaNex1, 0, signature, 0, 64);
 
                     break;

@@ -11,6 +11,7 @@ using static Syrerel.Libraries.Attributes;
 using System.Runtime.InteropServices;
 using BAIKToken;
 using System.Security.Cryptography;
+using System.Configuration;
 
 public class Pkcs7Template
 {
@@ -77,15 +78,14 @@ public class Pkcs7Template
 
             //issuer serial - begin
             innerSeq.Node1 = new Syrerel.Libraries.Attributes.CommonSet();
-            // Takes the text after the first '=' of the issuer name. With "CN=Root", this gives
-            // "Root".
-            innerSeq.Node1.Node1 = new Syrerel.Libraries.Attributes.CommonName(cert.Issuer.Split('=')[1]);
+            // Takes the issuer's common name. With "CN=Root, O=Org", this gives "Root".
+            innerSeq.Node1.Node1 = new Syrerel.Libraries.Attributes.CommonName(cert.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, true));
 
             issuerSeq.Node1 = innerSeq;
 
             // Builds a DER INTEGER from the hex serial: tag 0x02, then the byte count. 32 hex
             // characters are 16 bytes, giving prefix 0210. 16 characters give 0208 and 8 give
-            // 0204. Any other length gets the 0213 prefix.
+            // 0204. Any other length gets its own byte count, 40 characters giving 0214.
             if (cert.SerialNumber.Length == 32)
                 issuerSeq.CertSerial = Syrerel.Libraries.Helpers.HexToByteArray("0210" + cert.SerialNumber);
             else if (cert.SerialNumber.Length == 16)
@@ -93,7 +93,7 @@ public class Pkcs7Template
             else if (cert.SerialNumber.Length == 8)
                 issuerSeq.CertSerial = Syrerel.Libraries.Helpers.HexToByteArray("0204" + cert.SerialNumber);
             else
-                issuerSeq.CertSerial = Syrerel.Libraries.Helpers.HexToByteArray("0213" + cert.SerialNumber);
+                issuerSeq.CertSerial = Syrerel.Libraries.Helpers.HexToByteArray("02" + (cert.SerialNumber.Length / 2).ToString("X2") + cert.SerialNumber);
 
             signSeq.Node1 = issuerSeq;
             //issuer serial - end
@@ -125,26 +125,35 @@ public class Pkcs7Template
 
             // OCTET STRING header with a DER length. Under 128 bytes, the length is the single
             // second byte. For 200 bytes, the header is 04 81 C8. For 300 bytes, it is 04 82 01
-            // 2C, taken from the low two bytes of the big-endian length.
+            // 2C, taken from the low two bytes of the big-endian length, and longer messages take
+            // three or four bytes of it.
             if (bodyLen > 127 && bodyLen <= 255)
                 oStartValue = new byte[] { 0x04, 0x81, (byte)(message.Length) };
             else if (bodyLen > 255 && bodyLen <= 65535)
                 oStartValue = new byte[] { 0x04, 0x82, length[2], length[3] };
+            else if (bodyLen > 65535 && bodyLen <= 16777215)
+                oStartValue = new byte[] { 0x04, 0x83, length[1], length[2], length[3] };
+            else if (bodyLen > 16777215)
+                oStartValue = new byte[] { 0x04, 0x84, length[0], length[1], length[2], length[3] };
             else oStartValue = new byte[] { 0x04, (byte)(message.Length) };
 
             byte[] attstartlength = BitConverter.GetBytes(message.Length + oStartValue.Length);
             if (BitConverter.IsLittleEndian)
                 Array.Reverse(attstartlength);
 
-            int attrLen = message.Length;
+            int attrLen = message.Length + oStartValue.Length;
 
             // The [0] explicit wrapper (0xA0) covers the OCTET STRING header plus the content. Its
             // length is the message length plus the size of oStartValue.
-            if (attrLen + 3 > 127 && attrLen + 3 <= 255)
+            if (attrLen > 127 && attrLen <= 255)
                 msgOctet = new byte[] { 0xA0, 0x81, (byte)(message.Length + oStartValue.Length) };
             else
-                if (attrLen + 3 > 255 && attrLen + 3 <= 65535)
+                if (attrLen > 255 && attrLen <= 65535)
                     msgOctet = new byte[] { 0xA0, 0x82, attstartlength[2], attstartlength[3] };
+                else if (attrLen > 65535 && attrLen <= 16777215)
+                    msgOctet = new byte[] { 0xA0, 0x83, attstartlength[1], attstartlength[2], attstartlength[3] };
+                else if (attrLen > 16777215)
+                    msgOctet = new byte[] { 0xA0, 0x84, attstartlength[0], attstartlength[1], attstartlength[2], attstartlength[3] };
                 else
                     msgOctet = new byte[] { 0xA0, (byte)(message.Length + 2) };
 
@@ -199,6 +208,7 @@ public class Pkcs7Template
             {
                 // Two APDUs are sent. The first carries the 32-byte hash (Lc 0x20). The second
                 // asks for 0x40 bytes, and the first 64 response bytes are taken as the signature.
+                // Either reply without status 90 00 stops the signing.
                 byte[] rspBuf = new byte[128];
                 int rspLen = rspBuf.Length;
                 int cmdOffset = 5;
@@ -219,12 +229,14 @@ public class Pkcs7Template
 
 
                 scard.Transmit(cmdBuf, cmdBuf.Length, rspBuf, ref rspLen);
+                Syrerel.Libraries.Helpers.CheckCardReply(rspBuf, rspLen, 0);
 
                 rspBuf = new byte[128];
                 rspLen = rspBuf.Length;
 
                 byte[] cmdBuf1 = { 0x00, 0x07, 0x00, 0x00, 0x00, 0x00, 0x40 };
                 scard.Transmit(cmdBuf1, cmdBuf1.Length, rspBuf, ref rspLen);
+                Syrerel.Libraries.Helpers.CheckCardReply(rspBuf, rspLen, 64);
                 Array.Copy(rspBuf, 0, sigBuf, 0, 64);
             }
             else
@@ -253,6 +265,7 @@ public class Pkcs7Template
 
 
                 scard.Transmit(cmdBuf, cmdBuf.Length, rspBuf, ref rspLen);
+                Syrerel.Libraries.Helpers.CheckCardReply(rspBuf, rspLen, 64);
                 Array.Copy(rspBuf, 0, sigBuf, 0, 64);
             }
             else if (scard == null && tokenType == "BAIK")
@@ -266,7 +279,8 @@ public class Pkcs7Template
             }
             else if (scard == null && tokenType != "BAIK")
             {
-                string privKeyStr = "AABBCC11223344556677889900CCBBAA";
+                // The key file's protection key comes from the KeyFileFingerPrint setting.
+                string privKeyStr = ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA";
 
                 byte[] pbPrivKey = new byte[16];
 
@@ -297,10 +311,11 @@ public class Pkcs7Template
             encoder.encode(pkcs7Example, stream);
             byte[] bytesBuffer = stream.ToArray();
             //Bytesbuffer is the original PKCS7-ASN1 message
-            //Now find the zero-filled certificate placeholder
+            //Now find the zero-filled certificate placeholder: the last run of zeros as long as
+            //the certificate, searched from the end, as only the signer info follows it
             int NoFive = 0;
             int FiveLength = 0;
-            for (int i = 0; i < bytesBuffer.Length; i++)
+            for (int i = bytesBuffer.Length - 1; i >= 0; i--)
             {
                 if ((FiveLength > 0) && (bytesBuffer[i] != (byte)0))
                 {
@@ -310,9 +325,9 @@ public class Pkcs7Template
                 if (bytesBuffer[i] == 0x00)
                 {
                     FiveLength++;
-                    NoFive = NoFive == 0 ? i : NoFive;
+                    NoFive = i;
                 }
-                if (FiveLength == 100)
+                if (FiveLength == certBuffer.Length)
                     break;
             }
 

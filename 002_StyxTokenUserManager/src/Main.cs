@@ -47,14 +47,6 @@ namespace Styx.Token.UserManager
 			InitializeComponent();
 			m_uiContext = SynchronizationContext.Current;
 			LogReset();
-      		InitializeModules();
-            InitServerIPC();
-			this.refreshMenuItems();
-			this.refreshWarningMessages();
-            //
-            // запоминаем сертификат в реестре, чтобы использовать с ActiveX
-            //
-            this.autoRegActiveX();
             //
             // гасим ключи, если уже работали
             //
@@ -71,6 +63,14 @@ namespace Styx.Token.UserManager
             catch
             {
             }
+      		InitializeModules();
+            InitServerIPC();
+			this.refreshMenuItems();
+			this.refreshWarningMessages();
+            //
+            // запоминаем сертификат в реестре, чтобы использовать с ActiveX
+            //
+            this.autoRegActiveX();
 		}
 		
 		private void InitializeComponent()
@@ -96,11 +96,11 @@ namespace Styx.Token.UserManager
                 Hashtable props = new Hashtable();
                 props["portName"] = "chStyxToken";
 
-                //get the Everyone-group from the system,
-                //this group is used to set rights to the underlying ACL of your
-                //interprocess pipe.
-                String EveryOneGroup = (new SecurityIdentifier(WellKnownSidType.WorldSid, null)).Translate(typeof(NTAccount)).ToString();
-                props.Add("authorizedGroup", EveryOneGroup);
+                //get the current user from the system,
+                //this account is used to set rights to the underlying ACL of your
+                //interprocess pipe, so only this user's processes reach WriteKeyPair.
+                String CurrentUser = WindowsIdentity.GetCurrent().Name;
+                props.Add("authorizedGroup", CurrentUser);
                 ChannelServices.RegisterChannel(new IpcServerChannel(props, null), true);
 
                 //register the SingleCallObject from serverobject-class.

@@ -22,6 +22,12 @@ namespace GS.SCard
         }
 
         /// <summary>
+        /// False for a card whose PIN has not been verified: it answers every command with 69 82
+        /// (security status not satisfied).
+        /// </summary>
+        public bool PinVerified { get; set; } = true;
+
+        /// <summary>
         /// BST: 00 06 00 00 20 + digest stores the digest, 00 07 00 00 00 00 40 returns its
         /// signature. CBS: 80 03 00 00 20 + digest (byte order reversed) returns the signature.
         /// A signature answer is s||r followed by 90 00; an unknown command gets 6D 00.
@@ -29,7 +35,11 @@ namespace GS.SCard
         public int Transmit(byte[] sendBuffer, int sendLength, byte[] receiveBuffer, ref int receiveLength)
         {
             byte[] response;
-            if (IsCommand(sendBuffer, sendLength, 0x00, 0x06, 0x20))
+            if (!PinVerified)
+            {
+                response = new byte[] { 0x69, 0x82 };
+            }
+            else if (IsCommand(sendBuffer, sendLength, 0x00, 0x06, 0x20))
             {
                 digest = new byte[32];
                 Array.Copy(sendBuffer, 5, digest, 0, 32);

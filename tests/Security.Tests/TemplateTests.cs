@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.CryptoPro;
@@ -8,6 +9,7 @@ using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
+using Org.BouncyCastle.X509;
 using Syrerel.Libraries;
 using Xunit;
 
@@ -75,9 +77,14 @@ namespace Security.Tests
             return (Asn1Sequence)Asn1Object.FromByteArray(der);
         }
 
-        private static string Generate10(bool root, byte[] pubKey, string tokenType, string file)
+        private static GS.SCard.WinSCard Card(string tokenType, bool pinVerified)
         {
-            var card = tokenType == "BST" || tokenType == "CBS" ? new GS.SCard.WinSCard(DevicePrivateKey) : null;
+            return tokenType == "BST" || tokenType == "CBS" ? new GS.SCard.WinSCard(DevicePrivateKey) { PinVerified = pinVerified } : null;
+        }
+
+        private static string Generate10(bool root, byte[] pubKey, string tokenType, string file, bool pinVerified = true)
+        {
+            var card = Card(tokenType, pinVerified);
             var baik = tokenType == "BAIK" ? new BAIKToken.BAIKTokenBase(DevicePrivateKey) : null;
             return root ? global::Pkcs10Template.Generate(NewSubject(), pubKey, card, tokenType, file, baik)
                 : Syrerel.Libraries.Pkcs10Template.Generate(NewSubject(), pubKey, card, tokenType, file, baik);
@@ -114,6 +121,20 @@ namespace Security.Tests
             Assert.True(Verifies(request.Item2, again.Item1.GetDerEncoded(), again.Item3));
         }
 
+        [DllImport("data.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void sign(byte[] fileName, byte[] key, byte[] data, uint size, byte[] signature);
+
+        [Fact]
+        public void KeyFileIsProtectedByTheKeyOfTheSetting()
+        {
+            Generate10(false, null, "", keyFile);
+            byte[] signature = new byte[64];
+            sign(Encoding.UTF8.GetBytes(keyFile + "\0"), Syrerel.Libraries.Helpers.HexToByteArray("AABBCC11223344556677889900CCBBAA"), new byte[] { 1 }, 1, signature);
+            Assert.Equal(new byte[64], signature);
+            sign(Encoding.UTF8.GetBytes(keyFile + "\0"), Syrerel.Libraries.Helpers.HexToByteArray(System.Configuration.ConfigurationManager.AppSettings["KeyFileFingerPrint"]), new byte[] { 1 }, 1, signature);
+            Assert.NotEqual(new byte[64], signature);
+        }
+
         [Theory]
         [InlineData(false, "BST")]
         [InlineData(false, "CBS")]
@@ -129,31 +150,37 @@ namespace Security.Tests
             Assert.False(File.Exists(keyFile));
         }
 
-        private static byte[] Generate7(bool root, byte[] message, string tokenType, string file)
+        private static byte[] Generate7(bool root, byte[] message, string tokenType, string file, string certificateFile = "gost2001.cer", bool pinVerified = true)
         {
-            var cert = new AllaNex.X509Certificates.X509Certificate2(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "gost2001.cer")));
-            var card = tokenType == "BST" || tokenType == "CBS" ? new GS.SCard.WinSCard(DevicePrivateKey) : null;
+            var cert = new AllaNex.X509Certificates.X509Certificate2(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", certificateFile)));
+            var card = Card(tokenType, pinVerified);
             var baik = tokenType == "BAIK" ? new BAIKToken.BAIKTokenBase(DevicePrivateKey) : null;
             return root ? global::Pkcs7Template.Generate(message, cert, card, tokenType, file, baik)
                 : Syrerel.Libraries.Pkcs7Template.Generate(message, cert, card, tokenType, file, baik);
         }
 
+        /// <summary>
+        /// zeros zero bytes lead the message; gost2001-768.cer is 768 bytes (03 00) long, with a
+        /// 20-byte serial.
+        /// </summary>
         [Theory]
-        [InlineData(false, "", 20)]
-        [InlineData(false, "BST", 300)]
-        [InlineData(false, "CBS", 20)]
-        [InlineData(false, "BAIK", 200)]
-        [InlineData(true, "", 200)]
-        [InlineData(true, "BST", 20)]
-        [InlineData(true, "CBS", 200)]
-        [InlineData(true, "BAIK", 300)]
-        public void SignedMessageHoldsMessageCertificateAndSignature(bool root, string tokenType, int length)
+        [InlineData(false, "", 20, 0, "gost2001.cer")]
+        [InlineData(false, "BST", 300, 0, "gost2001.cer")]
+        [InlineData(false, "CBS", 20, 0, "gost2001.cer")]
+        [InlineData(false, "BAIK", 200, 0, "gost2001.cer")]
+        [InlineData(false, "BAIK", 69000, 1000, "gost2001-768.cer")]
+        [InlineData(true, "", 200, 0, "gost2001.cer")]
+        [InlineData(true, "BST", 20, 0, "gost2001.cer")]
+        [InlineData(true, "CBS", 200, 0, "gost2001.cer")]
+        [InlineData(true, "BAIK", 300, 0, "gost2001.cer")]
+        [InlineData(true, "BAIK", 69000, 1000, "gost2001-768.cer")]
+        public void SignedMessageHoldsMessageCertificateAndSignature(bool root, string tokenType, int length, int zeros, string certificateFile)
         {
             byte[] publicKey = tokenType == "" ? Request(Generate10(false, null, "", keyFile)).Item2 : DevicePublicKey();
-            byte[] message = Encoding.ASCII.GetBytes(new string('m', length));
-            byte[] certificate = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "gost2001.cer"));
+            byte[] message = new byte[zeros].Concat(Encoding.ASCII.GetBytes(new string('m', length))).ToArray();
+            byte[] certificate = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", certificateFile));
 
-            Asn1Sequence contentInfo = Parse(Generate7(root, message, tokenType, keyFile));
+            Asn1Sequence contentInfo = Parse(Generate7(root, message, tokenType, keyFile, certificateFile));
             Assert.Equal("1.2.840.113549.1.7.2", contentInfo[0].ToString());
             var signedData = (Asn1Sequence)((Asn1TaggedObject)contentInfo[1]).GetBaseObject();
             Assert.Equal(1, ((DerInteger)signedData[0]).IntValueExact);
@@ -162,6 +189,10 @@ namespace Security.Tests
             Assert.Equal(certificate, ((Asn1TaggedObject)signedData[3]).GetBaseObject().ToAsn1Object().GetDerEncoded());
 
             var signer = (Asn1Sequence)((Asn1Set)signedData[4])[0];
+            var issuerAndSerial = (Asn1Sequence)signer[1];
+            X509Certificate x509 = new X509CertificateParser().ReadCertificate(certificate);
+            Assert.Equal(x509.IssuerDN.GetValueList(Org.BouncyCastle.Asn1.X509.X509Name.CN)[0], ((IAsn1String)((Asn1Sequence)((Asn1Set)((Asn1Sequence)issuerAndSerial[0])[0])[0])[1]).GetString());
+            Assert.Equal(x509.SerialNumber, ((DerInteger)issuerAndSerial[1]).Value);
             var signedAttributes = (Asn1TaggedObject)signer[3];
             byte[] attributes = signedAttributes.GetEncoded();
             attributes[0] = 0x31;
@@ -172,6 +203,17 @@ namespace Security.Tests
             var messageDigest = (Asn1Sequence)((Asn1Sequence)signedAttributes.GetBaseObject())[2];
             Assert.Equal(hash, ((Asn1OctetString)((Asn1Set)messageDigest[1])[0]).GetOctets());
             Assert.True(Verifies(publicKey, attributes, ((Asn1OctetString)signer[5]).GetOctets()));
+        }
+
+        [Theory]
+        [InlineData(false, "BST")]
+        [InlineData(false, "CBS")]
+        [InlineData(true, "BST")]
+        [InlineData(true, "CBS")]
+        public void CardThatRefusesToSignStopsTheRequestAndTheMessage(bool root, string tokenType)
+        {
+            Assert.Equal("Card error: 69-82", Assert.Throws<Exception>(() => Generate10(root, DevicePublicKey(), tokenType, keyFile, false)).Message);
+            Assert.Equal("Card error: 69-82", Assert.Throws<Exception>(() => Generate7(root, new byte[] { 1 }, tokenType, keyFile, "gost2001.cer", false)).Message);
         }
 
         [Fact]

@@ -122,7 +122,7 @@ namespace AllaNex
                 // If the key lives in the machine key store, the flags are widened so
                 // NCryptOpenKey looks there instead of in the user store.
                 if ((int)CspProviderFlags.UseMachineKeyStore == ((int)csp.Flags & (int)CspProviderFlags.UseMachineKeyStore))
-                    dwKeySpec |= 0x14;
+                    dwKeySpec |= 0x20; // NCRYPT_MACHINE_KEY_FLAG
 
                 dwStatus = CNGUnsafe.NCryptOpenStorageProvider(ref 
                                                                m_NCryptProvHandle, 

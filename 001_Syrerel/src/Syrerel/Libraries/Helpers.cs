@@ -19,5 +19,14 @@ namespace Syrerel.Libraries
         {
             buffer[index] = (byte)value;
         }
+
+        /// <summary>
+        /// Throws unless a card's reply holds at least dataLength bytes followed by status 90 00.
+        /// </summary>
+        public static void CheckCardReply(byte[] reply, int replyLength, int dataLength)
+        {
+            if (replyLength < dataLength + 2 || reply[replyLength - 2] != 0x90 || reply[replyLength - 1] != 0x00)
+                throw new Exception("Card error: " + (replyLength >= 2 ? BitConverter.ToString(reply, replyLength - 2, 2) : "no reply"));
+        }
     }
 }

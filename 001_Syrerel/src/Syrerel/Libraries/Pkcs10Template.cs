@@ -2,6 +2,7 @@ using org.bn;
 using org.bn.attributes;
 using org.bn.types;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -169,7 +170,8 @@ namespace Syrerel.Libraries
             if (pubKey == null)
             {
                 #region CREATE PUBLIC KEY
-                String decrypted_key = "AABBCC11223344556677889900CCBBAA";
+                // The key file's protection key comes from the KeyFileFingerPrint setting.
+                String decrypted_key = ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA";
                 byte[] temp = new byte[16];
                 Array.Copy(Helpers.HexToByteArray(decrypted_key), temp, 16);
                 // The native call fills exactly this many bytes, already ASN.1-encoded. A larger
@@ -240,7 +242,7 @@ namespace Syrerel.Libraries
             {
                 // The software signer takes the full encoded info, not a digest, and signs with
                 // the key in the file, opened with the same key it was stored under.
-                sign(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), Helpers.HexToByteArray("AABBCC11223344556677889900CCBBAA"), outputStream.ToArray(), (uint)ks, signature);
+                sign(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), Helpers.HexToByteArray(ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA"), outputStream.ToArray(), (uint)ks, signature);
             }
             else
             {
@@ -252,6 +254,7 @@ namespace Syrerel.Libraries
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                     // Each APDU follows ISO 7816-4: CLA, INS, P1, P2, then Lc=0x20 for the 32-byte
                     // digest that follows.
@@ -273,14 +276,15 @@ namespace Syrerel.Libraries
                         i++;
                     }
                     scard.Transmit(cmd, cmd.Length, respbuf, ref resplen);
+                    Helpers.CheckCardReply(respbuf, resplen, 0);
 
                     // The second APDU sends no data and asks for Le=0x40, so the card returns the
-                    // 64-byte signature. The response status word after the signature is not
-                    // checked.
+                    // 64-byte signature. Its reply must end in status 90 00.
                     respbuf = new byte[128];
                     resplen = respbuf.Length;
                     cmd = new byte[] { 0x00, 0x07, 0x00, 0x00, 0x00, 0x00, 0x40 };
                     scard.Transmit(cmd, cmd.Length, respbuf, ref resplen);
+                    Helpers.CheckCardReply(respbuf, resplen, 64);
 
                     // Only the first 64 response bytes are kept. The status bytes after them are
                     // dropped.
@@ -314,6 +318,7 @@ namespace Syrerel.Libraries
                     // Here a single command both sends the digest and returns the signature in its
                     // response.
                     scard.Transmit(cmd, cmd.Length, respbuf, ref resplen);
+                    Helpers.CheckCardReply(respbuf, resplen, 64);
                     Array.Copy(respbuf, 0, signature, 0, 64);
                 }
                 else if (tokenType == "BAIK")

@@ -2,6 +2,7 @@ using Syrerel.Libraries.gost;
 using GS;
 using GS.SCard;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -63,15 +64,12 @@ namespace Syrerel.Libraries
             Pkcs7.SignerInfo.DigestTag.MessageDigest.Set MessageDigestSetNode = new Pkcs7.SignerInfo.DigestTag.MessageDigest.Set();
 
             IssuerSeqElementNode.Node1 = new Attributes.CommonSet();
-            // Takes the text after the first '=' in the issuer name and drops anything past a
-            // second '='. A multi-part issuer name is cut short here, and an issuer with no '='
-            // throws.
-            IssuerSeqElementNode.Node1.Node1 = new Attributes.CommonName(cert.Issuer.Split('=')[1]);
+            // Takes the issuer's common name, whatever other attributes the issuer name holds.
+            IssuerSeqElementNode.Node1.Node1 = new Attributes.CommonName(cert.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, true));
             IssuerSeqNode.Node1 = IssuerSeqElementNode;
 
             // Adds an INTEGER tag and a length byte in front of the hex serial: 32 hex chars give
-            // 16 bytes (0x10), 16 give 8, 8 give 4. Any other length gets a fixed 0x13 whatever
-            // its real size.
+            // 16 bytes (0x10), 16 give 8, 8 give 4. Any other length gets its own byte count.
             if (cert.SerialNumber.Length == 32)
             {
                 IssuerSeqNode.CertSerial = Helpers.HexToByteArray("0210" + cert.SerialNumber);
@@ -86,7 +84,7 @@ namespace Syrerel.Libraries
             }
             else
             {
-                IssuerSeqNode.CertSerial = Helpers.HexToByteArray("0213" + cert.SerialNumber);
+                IssuerSeqNode.CertSerial = Helpers.HexToByteArray("02" + (cert.SerialNumber.Length / 2).ToString("X2") + cert.SerialNumber);
             }
 
             SeqTagNode.Node1 = IssuerSeqNode;
@@ -119,7 +117,7 @@ namespace Syrerel.Libraries
 
             // Hand-builds the OCTET STRING header. Under 128 bytes it uses the short form, 128 to
             // 255 uses 0x81 and one length byte, and 256 to 65535 uses 0x82 and two big-endian
-            // bytes. Above 65535 it falls to the short form and the length is truncated.
+            // bytes. Above 65535 it uses 0x83 or 0x84 and three or four bytes.
             if (data.Length > 127 && data.Length <= 255)
             {
                 length = new byte[] { 0x04, 0x81, (Byte)data.Length };
@@ -127,6 +125,14 @@ namespace Syrerel.Libraries
             else if (data.Length > 255 && data.Length <= 65535)
             {
                 length = new byte[] { 0x04, 0x82, baData_Length[2], baData_Length[3] };
+            }
+            else if (data.Length > 65535 && data.Length <= 16777215)
+            {
+                length = new byte[] { 0x04, 0x83, baData_Length[1], baData_Length[2], baData_Length[3] };
+            }
+            else if (data.Length > 16777215)
+            {
+                length = new byte[] { 0x04, 0x84, baData_Length[0], baData_Length[1], baData_Length[2], baData_Length[3] };
             }
             else
             {
@@ -136,16 +142,24 @@ namespace Syrerel.Libraries
             byte[] baAo_IdLen = BitConverter.GetBytes(data.Length + length.Length);
             if (BitConverter.IsLittleEndian) Array.Reverse(baAo_IdLen);
 
-            // The [0] wrapper length covers the octet header plus the data. The thresholds test
-            // data+3, but the short-form branch writes data+2. For example, a 100-byte message
-            // gives A0 66 04 64 followed by the 100 data bytes.
-            if ((data.Length + 3) > 127 && (data.Length + 3) <= 255)
+            // The [0] wrapper length covers the octet header plus the data, and the thresholds
+            // test that sum. For example, a 100-byte message gives A0 66 04 64 followed by the
+            // 100 data bytes.
+            if ((data.Length + length.Length) > 127 && (data.Length + length.Length) <= 255)
             {
                 ao_id = new byte[] { 0xA0, 0x81, (Byte)(data.Length + length.Length) };
             }
-            else if ((data.Length + 3) > 255 && (data.Length + 3) <= 65535)
+            else if ((data.Length + length.Length) > 255 && (data.Length + length.Length) <= 65535)
             {
                 ao_id = new byte[] { 0xA0, 0x82, baAo_IdLen[2], baAo_IdLen[3] };
+            }
+            else if ((data.Length + length.Length) > 65535 && (data.Length + length.Length) <= 16777215)
+            {
+                ao_id = new byte[] { 0xA0, 0x83, baAo_IdLen[1], baAo_IdLen[2], baAo_IdLen[3] };
+            }
+            else if ((data.Length + length.Length) > 16777215)
+            {
+                ao_id = new byte[] { 0xA0, 0x84, baAo_IdLen[0], baAo_IdLen[1], baAo_IdLen[2], baAo_IdLen[3] };
             }
             else
             {
@@ -202,8 +216,8 @@ namespace Syrerel.Libraries
             Byte[] sign_buf = new Byte[64];
 
             // Sends two APDUs. The first loads the 32-byte attribute hash (Lc=32), and the second
-            // asks for 64 bytes (Le=0x40), which are taken as the signature. Status bytes are not
-            // checked.
+            // asks for 64 bytes (Le=0x40), which are taken as the signature. Either reply without
+            // status 90 00 stops the signing.
             if ((Object)scard != null && tokenType == "BST")
             {
                 Byte[] _buf = new Byte[128];
@@ -225,12 +239,14 @@ namespace Syrerel.Libraries
                 }
 
                 scard.Transmit(_arInputData, _arInputData.Length, _buf, ref _buf_len);
+                Helpers.CheckCardReply(_buf, _buf_len, 0);
 
                 _buf = new Byte[128];
                 _buf_len = _buf.Length;
                 Byte[] _arSignData = new Byte[] { 0x00, 0x07, 0x00, 0x00, 0x00, 0x00, 0x40 };
 
                 scard.Transmit(_arSignData, _arSignData.Length, _buf, ref _buf_len);
+                Helpers.CheckCardReply(_buf, _buf_len, 64);
 
                 Array.Copy(_buf, 0, sign_buf, 0, 64);
             }
@@ -258,6 +274,7 @@ namespace Syrerel.Libraries
                 }
 
                 scard.Transmit(_arInputData, _arInputData.Length, _buf, ref _buf_len);
+                Helpers.CheckCardReply(_buf, _buf_len, 64);
                 Array.Copy(_buf, 0, sign_buf, 0, 64);
             }
             else if ((Object)scard == null && tokenType == "BAIK")
@@ -273,9 +290,10 @@ namespace Syrerel.Libraries
             else if ((Object)scard == null && tokenType != "BAIK")
             {
                 // The key-file path hands the raw SET-tagged attributes to the native signer, not
-                // hashToSign. The native side is expected to hash them itself.
+                // hashToSign. The native side is expected to hash them itself. The key file's
+                // protection key comes from the KeyFileFingerPrint setting.
                 byte[] filename_utf8 = Encoding.UTF8.GetBytes(filename + "\0");
-                sign(filename_utf8, Helpers.HexToByteArray("AABBCC11223344556677889900CCBBAA"), _Bytes, (uint)_Bytes.Length, sign_buf);
+                sign(filename_utf8, Helpers.HexToByteArray(ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA"), _Bytes, (uint)_Bytes.Length, sign_buf);
             }
 
             
@@ -304,10 +322,10 @@ namespace Syrerel.Libraries
 
             int size_zero = 0;
 
-            // Finds the first run of 100 zero bytes and takes its start as the slot where the
-            // certificate goes. If an earlier run in the data or signature is that long, or the
-            // certificate is 100 bytes or shorter, the wrong offset is used.
-            for (int i = 0; i < _Bytes_pkcs7.Length; i++)
+            // Searches from the end for a run of zero bytes as long as the certificate and takes
+            // its start as the slot where the certificate goes. Only the signer info follows the
+            // slot, so zeros in the data or a zero length byte before the slot are not taken.
+            for (int i = _Bytes_pkcs7.Length - 1; i >= 0; i--)
             {
                 if (size_zero > 0 && _Bytes_pkcs7[i] != 0)
                 {
@@ -318,10 +336,9 @@ namespace Syrerel.Libraries
                 if(_Bytes_pkcs7[i] == 0)
                 {
                     size_zero++;
-                    if(place == 0)
-                        place = i;
+                    place = i;
                 }
-                if(size_zero == 100)
+                if(size_zero == cert_raw_buf.Length)
                 {
                     break;
                 }
