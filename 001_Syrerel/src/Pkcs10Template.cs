@@ -8,7 +8,6 @@ using org.bn.coders;
 using org.bn.types;
 using Pkcs10 = Syrerel.Libraries.Pkcs10;
 using System;
-using System.Configuration;
 using System.IO;
 using System.Text;
 using System.Runtime.InteropServices;
@@ -177,7 +176,7 @@ public class Pkcs10Template
         {
 
             // The key file's protection key comes from the KeyFileFingerPrint setting.
-            string fingerPrint = ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA";
+            string fingerPrint = Helpers.KeyFileFingerPrint();
             byte[] bFingerPrint = new byte[16];
             // Only the first 16 bytes of the decoded hex are copied. This needs the string to hold
             // at least 32 hex digits.
@@ -252,7 +251,7 @@ public class Pkcs10Template
 
         if (scard == null && tokenType != "BAIK")
         {
-                String fingerprint = ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA";
+                String fingerprint = Helpers.KeyFileFingerPrint();
                 byte[] bFingerPrint = new byte[16];
                 Array.Copy(Helpers.HexToByteArray(fingerprint), bFingerPrint, 16);
                 sign(Encoding.UTF8.GetBytes(filename + "\0"), bFingerPrint, toBeSigned.ToArray(), (uint)length, signature);

@@ -11,7 +11,6 @@ using static Syrerel.Libraries.Attributes;
 using System.Runtime.InteropServices;
 using BAIKToken;
 using System.Security.Cryptography;
-using System.Configuration;
 
 public class Pkcs7Template
 {
@@ -280,7 +279,7 @@ public class Pkcs7Template
             else if (scard == null && tokenType != "BAIK")
             {
                 // The key file's protection key comes from the KeyFileFingerPrint setting.
-                string privKeyStr = ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA";
+                string privKeyStr = Syrerel.Libraries.Helpers.KeyFileFingerPrint();
 
                 byte[] pbPrivKey = new byte[16];
 

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 
 namespace Syrerel.Libraries
 {
@@ -18,6 +19,15 @@ namespace Syrerel.Libraries
         public static void SetBytes(int value, byte[] buffer, int index)
         {
             buffer[index] = (byte)value;
+        }
+
+        /// <summary>
+        /// The key that protects key files, as 32 hex digits: the KeyFileFingerPrint app setting,
+        /// or the built-in key where that setting is absent.
+        /// </summary>
+        public static String KeyFileFingerPrint()
+        {
+            return ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA";
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using org.bn;
 using org.bn.attributes;
 using org.bn.types;
 using System;
-using System.Configuration;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -171,7 +170,7 @@ namespace Syrerel.Libraries
             {
                 #region CREATE PUBLIC KEY
                 // The key file's protection key comes from the KeyFileFingerPrint setting.
-                String decrypted_key = ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA";
+                String decrypted_key = Helpers.KeyFileFingerPrint();
                 byte[] temp = new byte[16];
                 Array.Copy(Helpers.HexToByteArray(decrypted_key), temp, 16);
                 // The native call fills exactly this many bytes, already ASN.1-encoded. A larger
@@ -242,7 +241,7 @@ namespace Syrerel.Libraries
             {
                 // The software signer takes the full encoded info, not a digest, and signs with
                 // the key in the file, opened with the same key it was stored under.
-                sign(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), Helpers.HexToByteArray(ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA"), outputStream.ToArray(), (uint)ks, signature);
+                sign(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), Helpers.HexToByteArray(Helpers.KeyFileFingerPrint()), outputStream.ToArray(), (uint)ks, signature);
             }
             else
             {

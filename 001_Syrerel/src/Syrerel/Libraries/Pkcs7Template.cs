@@ -2,7 +2,6 @@ using Syrerel.Libraries.gost;
 using GS;
 using GS.SCard;
 using System;
-using System.Configuration;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -139,25 +138,26 @@ namespace Syrerel.Libraries
                 length = new byte[] { 0x04, (Byte)data.Length };
             }
 
-            byte[] baAo_IdLen = BitConverter.GetBytes(data.Length + length.Length);
+            int ao_idLen = data.Length + length.Length;
+            byte[] baAo_IdLen = BitConverter.GetBytes(ao_idLen);
             if (BitConverter.IsLittleEndian) Array.Reverse(baAo_IdLen);
 
             // The [0] wrapper length covers the octet header plus the data, and the thresholds
             // test that sum. For example, a 100-byte message gives A0 66 04 64 followed by the
             // 100 data bytes.
-            if ((data.Length + length.Length) > 127 && (data.Length + length.Length) <= 255)
+            if (ao_idLen > 127 && ao_idLen <= 255)
             {
                 ao_id = new byte[] { 0xA0, 0x81, (Byte)(data.Length + length.Length) };
             }
-            else if ((data.Length + length.Length) > 255 && (data.Length + length.Length) <= 65535)
+            else if (ao_idLen > 255 && ao_idLen <= 65535)
             {
                 ao_id = new byte[] { 0xA0, 0x82, baAo_IdLen[2], baAo_IdLen[3] };
             }
-            else if ((data.Length + length.Length) > 65535 && (data.Length + length.Length) <= 16777215)
+            else if (ao_idLen > 65535 && ao_idLen <= 16777215)
             {
                 ao_id = new byte[] { 0xA0, 0x83, baAo_IdLen[1], baAo_IdLen[2], baAo_IdLen[3] };
             }
-            else if ((data.Length + length.Length) > 16777215)
+            else if (ao_idLen > 16777215)
             {
                 ao_id = new byte[] { 0xA0, 0x84, baAo_IdLen[0], baAo_IdLen[1], baAo_IdLen[2], baAo_IdLen[3] };
             }
@@ -293,7 +293,7 @@ namespace Syrerel.Libraries
                 // hashToSign. The native side is expected to hash them itself. The key file's
                 // protection key comes from the KeyFileFingerPrint setting.
                 byte[] filename_utf8 = Encoding.UTF8.GetBytes(filename + "\0");
-                sign(filename_utf8, Helpers.HexToByteArray(ConfigurationManager.AppSettings["KeyFileFingerPrint"] ?? "AABBCC11223344556677889900CCBBAA"), _Bytes, (uint)_Bytes.Length, sign_buf);
+                sign(filename_utf8, Helpers.HexToByteArray(Helpers.KeyFileFingerPrint()), _Bytes, (uint)_Bytes.Length, sign_buf);
             }
 
             
