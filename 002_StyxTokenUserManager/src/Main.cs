@@ -908,6 +908,7 @@ namespace Styx.Token.UserManager
                 rk.SetValue(Resource.REGKEY_VALUE_ENCRYPT, Convert.ToInt32(1), RegistryValueKind.DWord);
                 rk.SetValue(Resource.REGKEY_VALUE_CRYPTCERTNUM, cert2.SerialNumber);
                 rk.SetValue(Resource.REGKEY_VALUE_CRYPTCERTTHUMB, cert2.Thumbprint);
+                rk.Close();
             }
             catch (Exception e)
             {
