@@ -7,8 +7,8 @@
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 run=${TORRAVIO_RUN:-$here/run}
-dotnet build "$here/002_StyxTokenUserManager/StyxTokenUserManager.csproj" -nologo -v q
-bin=$here/002_StyxTokenUserManager/bin/Debug/net48
+dotnet build "$here/StyxTokenUserManager/StyxTokenUserManager.csproj" -nologo -v q
+bin=$here/StyxTokenUserManager/bin/Debug/net48
 
 mkdir -p "$run/tokens"
 export SOFTHSM2_CONF=$run/softhsm2.conf

@@ -1,5 +1,5 @@
 // Part of the device stand-ins (GS.SCard.WinSCard, BAIKToken.BAIKTokenBase), written from their
-// callers in 001_Syrerel: the GOST R 34.10-2001 key on the CryptoPro-A curve they sign with.
+// callers in Syrerel: the GOST R 34.10-2001 key on the CryptoPro-A curve they sign with.
 using System;
 using Org.BouncyCastle.Asn1.CryptoPro;
 using Org.BouncyCastle.Crypto.Parameters;

@@ -1,4 +1,4 @@
-// A stand-in for the BAIK token library, written from its callers in 001_Syrerel: a token that
+// A stand-in for the BAIK token library, written from its callers in Syrerel: a token that
 // signs digests with a GOST key of its own.
 using System;
 using Stubs;

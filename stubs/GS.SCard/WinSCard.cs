@@ -1,4 +1,4 @@
-// A stand-in for the GS.SCard smart card reader, written from its callers in 001_Syrerel: a card
+// A stand-in for the GS.SCard smart card reader, written from its callers in Syrerel: a card
 // that answers the BST and CBS signing commands with a GOST key of its own.
 using System;
 using Stubs;

@@ -1,4 +1,4 @@
-// A stand-in for UnidecodeSharpFork's Unidecoder, written from its callers in 001_Syrerel: a small
+// A stand-in for UnidecodeSharpFork's Unidecoder, written from its callers in Syrerel: a small
 // transliteration of Russian and Uzbek Cyrillic and accented Latin text to ASCII.
 using System;
 using System.Collections.Generic;

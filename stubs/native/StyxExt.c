@@ -1,6 +1,6 @@
 /* Stand-in for the vendor's StyxExt.dll (GOST signature check for CNG, token licence checks,
- * autologon PIN store, certificate helpers), written from its callers: 001_Syrerel/src/AllaNex
- * (CNGUnsafe, SxSignAlgorithm) and 002_StyxTokenUserManager/src/Main.cs. Strings are LPStr
+ * autologon PIN store, certificate helpers), written from its callers: Syrerel/src/AllaNex
+ * (CNGUnsafe, SxSignAlgorithm) and StyxTokenUserManager/src/Main.cs. Strings are LPStr
  * (UTF-8 under Mono); results are HRESULT-style codes, 0 = success.
  *
  * Licence: Styx_SetAFRL and Styx_SetLCKW always refuse (NTE_PERM). Nothing here lets a token

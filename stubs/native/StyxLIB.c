@@ -1,5 +1,5 @@
 /* Stand-in for the vendor's StyxLIB.dll (GOST R 34.11-94 hashing and GOST R 34.10-2001
- * verification), written from its callers in 001_Syrerel (Pkcs7Template.verify and Generate).
+ * verification), written from its callers in Syrerel (Pkcs7Template.verify and Generate).
  * The callers never free the handles these functions return; nor is a free function declared.
  *
  * Known IDs: hash S-box 13 = CryptoPro (the engine's md_gost94); parameter set 10 = CryptoPro-A

@@ -1,5 +1,5 @@
 /* Stand-in for Windows bcrypt.dll (CNG primitives) with the "AllaNex Provider" GOST algorithms,
- * written from its callers in 001_Syrerel/src/AllaNex (CNGUnsafe, SxHashAlgorithm,
+ * written from its callers in Syrerel/src/AllaNex (CNGUnsafe, SxHashAlgorithm,
  * SxSignAlgorithm). Strings are UTF-16 (CharSet.Unicode); results are NTSTATUS, 0 = success.
  *
  * Algorithms: "GOST_R_34.11-94" (hash, the engine's md_gost94) and "GOST_R_34.10-2001"

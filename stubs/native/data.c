@@ -1,5 +1,5 @@
 /* Stand-in for the vendor's data.dll (key-file GOST key pair, hash and sign), written from its
- * callers in 001_Syrerel (Pkcs10Template, Pkcs7Template). cdecl; the calls return nothing, so a
+ * callers in Syrerel (Pkcs10Template, Pkcs7Template). cdecl; the calls return nothing, so a
  * failure shows as an all-zero public key, digest or signature.
  *
  * The private key file is a PEM "ENCRYPTED PRIVATE KEY" (PKCS#8, PBES2: PBKDF2-HMAC-SHA256 and

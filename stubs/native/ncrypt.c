@@ -1,5 +1,5 @@
 /* Stand-in for Windows ncrypt.dll (CNG key storage), written from its callers in
- * 001_Syrerel/src/AllaNex (CNGUnsafe, SxSignAlgorithm, the safe handles in CNG.cs).
+ * Syrerel/src/AllaNex (CNGUnsafe, SxSignAlgorithm, the safe handles in CNG.cs).
  *
  * Only what is reached under Mono is here: SxSignAlgorithm opens a key (NCryptOpenStorageProvider,
  * NCryptOpenKey) only for a certificate with a private key, and Mono never gives a GOST

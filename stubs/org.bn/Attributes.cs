@@ -1,5 +1,5 @@
 // A stand-in for the BinaryNotes attributes (org.bn.attributes), written from their callers in
-// 001_Syrerel. Only the named arguments those callers use are here.
+// Syrerel. Only the named arguments those callers use are here.
 using System;
 
 namespace org.bn.attributes

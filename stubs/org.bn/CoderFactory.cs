@@ -1,4 +1,4 @@
-// A stand-in for the BinaryNotes coder factory (org.bn), written from its callers in 001_Syrerel.
+// A stand-in for the BinaryNotes coder factory (org.bn), written from its callers in Syrerel.
 using System;
 using System.IO;
 using org.bn.coders.der;

@@ -1,5 +1,5 @@
 // A stand-in for the BinaryNotes DER encoder (org.bn.coders.der), written from its callers in
-// 001_Syrerel.
+// Syrerel.
 using System;
 using System.Formats.Asn1;
 using System.IO;

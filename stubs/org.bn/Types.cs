@@ -1,5 +1,5 @@
 // A stand-in for the BinaryNotes value types (org.bn.types) and universal tag numbers
-// (org.bn.coders), written from their callers in 001_Syrerel.
+// (org.bn.coders), written from their callers in Syrerel.
 using System;
 
 namespace org.bn.types
