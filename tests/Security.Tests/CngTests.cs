@@ -10,8 +10,8 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// GOST hashing and signature checks through the AllaNex Provider (L4 SxHashAlgorithm,
-    /// L5 SxSignAlgorithm, L6 StyxCngBootstrap). Data: data/README.md.
+    /// GOST hashing and signature checks through the AllaNex Provider (SxHashAlgorithm,
+    /// SxSignAlgorithm, StyxCngBootstrap). Data: data/README.md.
     /// </summary>
     public class CngTests
     {

@@ -24,7 +24,7 @@ using X509 = System.Security.Cryptography.X509Certificates.X509Certificate2;
 namespace Security.Tests
 {
     /// <summary>
-    /// The licensed jobs (T6-T12). The licence stand-in always refuses, so each test begins behind
+    /// The licensed jobs. The licence stand-in always refuses, so each test begins behind
     /// the check: T06 sets token 0's m_bAFRL while the login dialog is up, so Main's insert reads the
     /// token's own objects; the others leave token 0 as the licensed path would (m_bAFRL, the lists,
     /// m_bLCKW) and drive Main's own methods from there. Licensed() puts every slot back as the

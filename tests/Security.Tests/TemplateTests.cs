@@ -16,7 +16,7 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// PKCS#10 requests (L1), PKCS#7 signed messages (L2) and their check (L3), through both the
+    /// PKCS#10 requests, PKCS#7 signed messages and their check, through both the
     /// Syrerel.Libraries templates and the root-level ones. Every signature is checked here with
     /// BouncyCastle's own GOST R 34.11-94 / 34.10-2001, not with the stand-ins.
     /// </summary>
