@@ -62,13 +62,13 @@ void styx_ghash_data(void *h, const unsigned char *msg, unsigned int size)
 
 /* Writes the digest (all zeros when no S-box was set or it is not offered); the hash must be
  * reset before it takes new data. */
-void styx_ghash_finish(void *h, unsigned char out32[32])
+void styx_ghash_finish(void *h, unsigned char out32[GOST_DIGEST_LEN])
 {
     GHash *g = h;
     unsigned int n = 0;
 
-    if (g == NULL || g->ctx == NULL || !EVP_DigestFinal_ex(g->ctx, out32, &n) || n != 32)
-        memset(out32, 0, 32);
+    if (g == NULL || g->ctx == NULL || !EVP_DigestFinal_ex(g->ctx, out32, &n) || n != GOST_DIGEST_LEN)
+        memset(out32, 0, GOST_DIGEST_LEN);
     if (g != NULL) {
         EVP_MD_CTX_free(g->ctx);
         g->ctx = NULL;

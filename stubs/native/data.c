@@ -49,7 +49,7 @@ static EVP_PKEY *read_key(const char *fileName, const unsigned char key16[KEY_LE
 
 /* Makes a GOST R 34.10-2001 CryptoPro-A key pair, stores the private key in fileName under key16
  * and writes 04 40 X Y (X, Y little-endian) into pub66. */
-void generate_keypair(const char *fileName, const unsigned char key16[16], unsigned char pub66[66])
+void generate_keypair(const char *fileName, const unsigned char key16[KEY_LEN], unsigned char pub66[66])
 {
     EVP_PKEY *pkey = gost_keygen_a();
     FILE *fp = NULL;
@@ -73,24 +73,24 @@ void generate_keypair(const char *fileName, const unsigned char key16[16], unsig
 }
 
 /* GOST R 34.11-94 of data; param 13 selects the CryptoPro S-box, the only one offered. */
-void hash(const unsigned char *data, unsigned int size, int param, unsigned char out32[32])
+void hash(const unsigned char *data, unsigned int size, int param, unsigned char out32[GOST_DIGEST_LEN])
 {
     if (param != 13 || !gost_hash(data, size, out32))
-        memset(out32, 0, 32);
+        memset(out32, 0, GOST_DIGEST_LEN);
 }
 
 /* Hashes data and signs the digest with the key stored in fileName under key16. */
-void sign(const char *fileName, const unsigned char key16[16], const unsigned char *data,
-          unsigned int size, unsigned char sig64[64])
+void sign(const char *fileName, const unsigned char key16[KEY_LEN], const unsigned char *data,
+          unsigned int size, unsigned char sig64[GOST_SIG_LEN])
 {
     uint8_t digest[GOST_DIGEST_LEN];
     EVP_PKEY *pkey = NULL;
 
-    memset(sig64, 0, 64);
+    memset(sig64, 0, GOST_SIG_LEN);
     if (gost_engine() == NULL)
         return;
     pkey = read_key(fileName, key16);
     if (pkey != NULL && gost_hash(data, size, digest) && !gost_sign(pkey, digest, sig64))
-        memset(sig64, 0, 64);
+        memset(sig64, 0, GOST_SIG_LEN);
     EVP_PKEY_free(pkey);
 }
