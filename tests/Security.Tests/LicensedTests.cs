@@ -311,7 +311,7 @@ namespace Security.Tests
             {
                 f.tbPIN.Text = pin;
                 f.tbNewPIN1.Text = f.tbNewPIN2.Text = newPin;
-                ((IButtonControl)f.AcceptButton).PerformClick();
+                f.AcceptButton.PerformClick();
             });
             return told.Result;
         }
@@ -451,13 +451,13 @@ namespace Security.Tests
                         Assert.Equal(0u, ipc.WriteKeyPair(machine, 75, spec, cont, prov, b64));
                         string label = ((machine ? "ELK" : "ECK") + GostName).PadRight(32, '\0');
                         ObjectHandle obj = Assert.Single(DataObjects(token, label));
-                        List<ObjectAttribute> a = token.Session.GetAttributeValue(obj, new List<CKA> { CKA.CKA_PRIVATE, CKA.CKA_MODIFIABLE, CKA.CKA_VALUE });
+                        List<ObjectAttribute> attributes = token.Session.GetAttributeValue(obj, new List<CKA> { CKA.CKA_PRIVATE, CKA.CKA_MODIFIABLE, CKA.CKA_VALUE });
                         UserSession(token).DestroyObject(obj.Handle);
-                        Assert.Equal(new byte[] { 1 }, a[0].GetValueAsByteArray());
-                        Assert.Equal(new byte[] { 0 }, a[1].GetValueAsByteArray());
+                        Assert.Equal(new byte[] { 1 }, attributes[0].GetValueAsByteArray());
+                        Assert.Equal(new byte[] { 0 }, attributes[1].GetValueAsByteArray());
 
                         // The cipher is its own inverse: the token's key for the same type, serial and store opens it.
-                        byte[] value = a[2].GetValueAsByteArray(), blob = new byte[value.Length];
+                        byte[] value = attributes[2].GetValueAsByteArray(), blob = new byte[value.Length];
                         Assert.Equal(0u, CNGUnsafe.SxU_MemBufToTokenEncMem(token.TokenTypeID, serial, (uint)serial.Length, value, blob, (uint)value.Length, machine ? 1 : 0));
                         Assert.NotEqual(value.Take(32), blob.Take(32));
                         Assert.Equal("SXPF", Encoding.ASCII.GetString(blob, 0, 4));
