@@ -273,21 +273,21 @@ public class Pkcs10Template
 
                     byte[] vAllaNex = new byte[128];
                     int finLen1 = vAllaNex.Length;
-                    int E_OIDLen = 05;
+                    int cmdOffset = 5;
                     byte[] vAllaNex2;
                     // The command is 5 header bytes plus the 32-byte digest, 37 bytes in all. The
                     // last header byte, 32, is the length of the data that follows.
-                    vAllaNex2 = new byte[digest.Length + E_OIDLen];
+                    vAllaNex2 = new byte[digest.Length + cmdOffset];
                     Helpers.SetBytes(0x00, vAllaNex2, 0);
                     Helpers.SetBytes(0x06, vAllaNex2, 1);
                     Helpers.SetBytes(0x00, vAllaNex2, 2);
                     Helpers.SetBytes(0x00, vAllaNex2, 3);
                     Helpers.SetBytes(32, vAllaNex2, 4);
-                    int ddd = 0;
-                    for (int i = E_OIDLen; i < digest.Length + E_OIDLen; i++)
+                    int digestIndex = 0;
+                    for (int i = cmdOffset; i < digest.Length + cmdOffset; i++)
                     {
-                        Buffer.SetByte(vAllaNex2, (i), digest[ddd]);
-                        ddd++;
+                        Buffer.SetByte(vAllaNex2, i, digest[digestIndex]);
+                        digestIndex++;
                     }
 
                     // The reply to this first command must be status 90 00. The buffer is
@@ -299,7 +299,7 @@ public class Pkcs10Template
                     finLen1 = vAllaNex.Length;
                     // The last byte, 64, asks for 64 bytes back, and those 64 bytes are copied
                     // into signature once the reply is checked to hold them and status 90 00.
-                    byte[] vAllaNex3 = { (byte)0, (byte)7, (byte)0, (byte)0, (byte)0, (byte)0, (byte)64 };
+                    byte[] vAllaNex3 = { 0, 7, 0, 0, 0, 0, 64 };
                     scard.Transmit(vAllaNex3, vAllaNex3.Length, vAllaNex, ref finLen1);
                     Helpers.CheckCardReply(vAllaNex, finLen1, 64);
                     Array.Copy(vAllaNex, 0, signature, 0, 64);
@@ -310,29 +310,29 @@ public class Pkcs10Template
 
                     byte[] ba = digest;
                     // Array.Reverse works on digest in place, because ba is the same array. The
-                    // card therefore receives the digest in reversed byte order, and sss only
+                    // card therefore receives the digest in reversed byte order, and hashHex only
                     // holds its hex form.
                     Array.Reverse(ba);
                     StringBuilder hash_str = new StringBuilder(ba.Length * 2);
                     foreach (byte b in ba)
                         hash_str.AppendFormat("{0:x2}", b);
-                    var sss = hash_str.ToString();
+                    var hashHex = hash_str.ToString();
 
                     byte[] vAllaNex1 = new byte[128];
                     int finLen2 = vAllaNex1.Length;
-                    int E_OIDLen1 = 5;
+                    int cmdOffset1 = 5;
                     byte[] vAllaNex4;
-                    vAllaNex4 = new byte[digest.Length + E_OIDLen1];
+                    vAllaNex4 = new byte[digest.Length + cmdOffset1];
                     Helpers.SetBytes(0x80, vAllaNex4, 0);
                     Helpers.SetBytes(0x03, vAllaNex4, 1);
                     Helpers.SetBytes(0x00, vAllaNex4, 2);
                     Helpers.SetBytes(0x00, vAllaNex4, 3);
                     Helpers.SetBytes(32, vAllaNex4, 4);
-                    int ddd1 = 0;
-                    for (int i = E_OIDLen1; i < digest.Length + E_OIDLen1; i++)
+                    int digestIndex1 = 0;
+                    for (int i = cmdOffset1; i < digest.Length + cmdOffset1; i++)
                     {
-                        Buffer.SetByte(vAllaNex4, (i), digest[ddd1]);
-                        ddd1++;
+                        Buffer.SetByte(vAllaNex4, i, digest[digestIndex1]);
+                        digestIndex1++;
                     }
 
                     // The signature is taken from this single reply, once it is checked to hold
@@ -375,7 +375,6 @@ public class Pkcs10Template
         var toBeEncoded = new MemoryStream();
         encoder.encode(Request, toBeEncoded);
 
-        var e = Convert.ToBase64String(toBeEncoded.ToArray());
-        return e;
+        return Convert.ToBase64String(toBeEncoded.ToArray());
     }
 }

@@ -166,13 +166,13 @@ public class Pkcs7Template
             pkcs7Example.MainNode.Node1.Node2 = dataSeq;
 
             //Calculate hashvalue
-            byte[] sha256 = new byte[32];
+            byte[] messageHash = new byte[32];
             // Parameter 13 selects the hash mode in data.dll, and the output buffer is sized for
             // 32 bytes.
-            hash(message, (uint)message.Length, 13, sha256);
+            hash(message, (uint)message.Length, 13, messageHash);
 
             //Set digest in digest tag
-            innerSet2.DigestOctet = sha256;
+            innerSet2.DigestOctet = messageHash;
             msgDigest.Node1 = innerSet2;
             digestTag.Node3 = msgDigest;
 
@@ -187,17 +187,17 @@ public class Pkcs7Template
             //sign seqence - end
 
             //Calculate hashvalue of the digestTag
-            org.bn.IEncoder buf = org.bn.CoderFactory.getInstance().newEncoder("DER");
+            org.bn.IEncoder attrEncoder = org.bn.CoderFactory.getInstance().newEncoder("DER");
             MemoryStream memstr = new MemoryStream();
-            buf.encode(digestTag, memstr);
-            byte[] tmp = memstr.ToArray();
+            attrEncoder.encode(digestTag, memstr);
+            byte[] signedAttrs = memstr.ToArray();
             // The signed attributes are encoded with their context tag, but they are hashed as a
             // SET (0x31), which is the form CMS signs. Changing this byte breaks verification.
-            tmp[0] = 0x31;
+            signedAttrs[0] = 0x31;
 
             byte[] attrHash = new byte[32];
             // This attribute hash, not the content hash, is what the card and token paths sign.
-            hash(tmp, (uint)tmp.Length, 13, attrHash);
+            hash(signedAttrs, (uint)signedAttrs.Length, 13, attrHash);
 
             //Init signature buffer
             byte[] sigBuf = new byte[64];
@@ -242,13 +242,13 @@ public class Pkcs7Template
             if (scard != null && tokenType == "CBS")
             {
                 // One APDU with class byte 0x80 both sends the hash and returns the signature. The
-                // loop is bounded by sha256.Length but copies attrHash, and both are 32 bytes. This
-                // card takes the digest in reversed byte order, so attrHash is copied from its end.
+                // loop is bounded by messageHash.Length but copies attrHash, and both are 32 bytes.
+                // This card takes the digest in reversed byte order, so attrHash is copied from its end.
                 byte[] rspBuf = new byte[128];
                 int rspLen = rspBuf.Length;
                 int cmdOffset = 5;
 
-                byte[] cmdBuf = new byte[sha256.Length + cmdOffset];
+                byte[] cmdBuf = new byte[messageHash.Length + cmdOffset];
                 Syrerel.Libraries.Helpers.SetBytes(0x80, cmdBuf, 0);
                 Syrerel.Libraries.Helpers.SetBytes(0x03, cmdBuf, 1);
                 Syrerel.Libraries.Helpers.SetBytes(0x00, cmdBuf, 2);
@@ -256,7 +256,7 @@ public class Pkcs7Template
                 Syrerel.Libraries.Helpers.SetBytes(0x20, cmdBuf, 4);
 
                 int counter = 0;
-                for (int i = cmdOffset; i < sha256.Length + cmdOffset; i++)
+                for (int i = cmdOffset; i < messageHash.Length + cmdOffset; i++)
                 {
                     Buffer.SetByte(cmdBuf, i, attrHash[attrHash.Length - 1 - counter]);
                     counter = counter + 1;
@@ -287,7 +287,7 @@ public class Pkcs7Template
 
                 // This path passes the re-tagged attribute bytes themselves, not their hash, along
                 // with the file name as zero-terminated UTF-8 bytes.
-                sign(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), pbPrivKey, tmp, (uint)tmp.Length, sigBuf);
+                sign(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), pbPrivKey, signedAttrs, (uint)signedAttrs.Length, sigBuf);
 
             }
 
@@ -296,7 +296,7 @@ public class Pkcs7Template
             byte[] certBuffer = cert.RawData;
             // A zero-filled array of the certificate's length is encoded first. After encoding,
             // its position is found and the real certificate bytes are copied over it.
-            chainTag.Certificate = new byte[(int)certBuffer.Length];
+            chainTag.Certificate = new byte[certBuffer.Length];
 
             pkcs7Example.MainNode.Node1.Node3 = chainTag;
 
@@ -312,28 +312,28 @@ public class Pkcs7Template
             //Bytesbuffer is the original PKCS7-ASN1 message
             //Now find the zero-filled certificate placeholder: the last run of zeros as long as
             //the certificate, searched from the end, as only the signer info follows it
-            int NoFive = 0;
-            int FiveLength = 0;
+            int certOffset = 0;
+            int zeroRun = 0;
             for (int i = bytesBuffer.Length - 1; i >= 0; i--)
             {
-                if ((FiveLength > 0) && (bytesBuffer[i] != (byte)0))
+                if ((zeroRun > 0) && (bytesBuffer[i] != 0))
                 {
-                    FiveLength = 0;
-                    NoFive = 0;
+                    zeroRun = 0;
+                    certOffset = 0;
                 }
                 if (bytesBuffer[i] == 0x00)
                 {
-                    FiveLength++;
-                    NoFive = i;
+                    zeroRun++;
+                    certOffset = i;
                 }
-                if (FiveLength == certBuffer.Length)
+                if (zeroRun == certBuffer.Length)
                     break;
             }
 
 
             // The copy length matches the placeholder size, so the DER lengths written around it
             // stay correct.
-            System.Array.Copy(certBuffer, 0, bytesBuffer, NoFive, certBuffer.Length);
+            System.Array.Copy(certBuffer, 0, bytesBuffer, certOffset, certBuffer.Length);
 
 
             return bytesBuffer;

@@ -170,16 +170,16 @@ namespace Syrerel.Libraries
             {
                 #region CREATE PUBLIC KEY
                 // The key file's protection key comes from the KeyFileFingerPrint setting.
-                String decrypted_key = Helpers.KeyFileFingerPrint();
-                byte[] temp = new byte[16];
-                Array.Copy(Helpers.HexToByteArray(decrypted_key), temp, 16);
+                String fingerPrint = Helpers.KeyFileFingerPrint();
+                byte[] bFingerPrint = new byte[16];
+                Array.Copy(Helpers.HexToByteArray(fingerPrint), bFingerPrint, 16);
                 // The native call fills exactly this many bytes, already ASN.1-encoded. A larger
                 // key from that call would overrun the buffer.
                 byte[] publickey_asn1 = new byte[66];
 
                 // The file name goes to native code as zero-terminated UTF-8 bytes.
                 // The call returns nothing, so a failure here cannot be seen from managed code.
-                generate_keypair(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), temp, publickey_asn1);
+                generate_keypair(System.Text.Encoding.UTF8.GetBytes(filename + "\0"), bFingerPrint, publickey_asn1);
                 bs.Value = publickey_asn1;
 
                 #endregion
@@ -236,7 +236,7 @@ namespace Syrerel.Libraries
             byte[] signature = new byte[64];
             // Receives the 32-byte digest used by the token paths. The APDU length byte 0x20 below
             // assumes this size.
-            byte[] temp2 = new byte[32];
+            byte[] digest = new byte[32];
             if (scard == null && tokenType != "BAIK")
             {
                 // The software signer takes the full encoded info, not a digest, and signs with
@@ -249,7 +249,7 @@ namespace Syrerel.Libraries
                 {
                     try
                     {
-                        hash(outputStream.ToArray(), (uint)ks, 13, temp2);
+                        hash(outputStream.ToArray(), (uint)ks, 13, digest);
                     }
                     catch (Exception)
                     {
@@ -260,7 +260,7 @@ namespace Syrerel.Libraries
                     byte[] respbuf = new byte[128];
                     int resplen = respbuf.Length;
                     int pos = 5;
-                    byte[] cmd = new byte[temp2.Length + pos];
+                    byte[] cmd = new byte[digest.Length + pos];
                     Helpers.SetBytes(0x00, cmd, 0);
                     Helpers.SetBytes(0x06, cmd, 1);
                     Helpers.SetBytes(0x00, cmd, 2);
@@ -269,9 +269,9 @@ namespace Syrerel.Libraries
 
                     int i = 0;
                     // Copies the digest into the command body right after the 5-byte header.
-                    for (int j = pos; j < temp2.Length + pos; j++)
+                    for (int j = pos; j < digest.Length + pos; j++)
                     {
-                        Buffer.SetByte(cmd, j, temp2[i]);
+                        Buffer.SetByte(cmd, j, digest[i]);
                         i++;
                     }
                     scard.Transmit(cmd, cmd.Length, respbuf, ref resplen);
@@ -291,26 +291,26 @@ namespace Syrerel.Libraries
                 }
                 else if (tokenType == "CBS")
                 {
-                    hash(outputStream.ToArray(), (uint)ks, 13, temp2);
+                    hash(outputStream.ToArray(), (uint)ks, 13, digest);
                     // This token takes the digest in reversed byte order, so the array is flipped
                     // before it goes into the APDU.
-                    Array.Reverse(temp2);
-                    StringBuilder sb = new StringBuilder(temp2.Length * 2);
-                    foreach (byte b in temp2) sb.AppendFormat("{0:x2}", b);
-                    String xsha1 = sb.ToString();
+                    Array.Reverse(digest);
+                    StringBuilder sb = new StringBuilder(digest.Length * 2);
+                    foreach (byte b in digest) sb.AppendFormat("{0:x2}", b);
+                    String hashHex = sb.ToString();
                     byte[] respbuf = new byte[128];
                     int resplen = respbuf.Length;
                     int pos = 5;
-                    byte[] cmd = new byte[temp2.Length + pos];
+                    byte[] cmd = new byte[digest.Length + pos];
                     Helpers.SetBytes(0x80, cmd, 0);
                     Helpers.SetBytes(0x03, cmd, 1);
                     Helpers.SetBytes(0x00, cmd, 2);
                     Helpers.SetBytes(0x00, cmd, 3);
                     Helpers.SetBytes(0x20, cmd, 4);
                     int i = 0;
-                    for (int j = pos; j < temp2.Length + pos; j++)
+                    for (int j = pos; j < digest.Length + pos; j++)
                     {
-                        Buffer.SetByte(cmd, j, temp2[i]);
+                        Buffer.SetByte(cmd, j, digest[i]);
                         i++;
                     }
 
@@ -322,11 +322,11 @@ namespace Syrerel.Libraries
                 }
                 else if (tokenType == "BAIK")
                 {
-                    hash(outputStream.ToArray(), (uint)ks, 13, temp2);
+                    hash(outputStream.ToArray(), (uint)ks, 13, digest);
                     // The BAIK token returns hex strings. Element 1 goes into the first 32 bytes
                     // of the signature and element 0 into the last 32, so the two halves swap
                     // places.
-                    String[] respbuf = baik.GenerateSignature(temp2);
+                    String[] respbuf = baik.GenerateSignature(digest);
                     Array.Copy(Helpers.HexToByteArray(respbuf[1]), signature, 32);
                     Array.Copy(Helpers.HexToByteArray(respbuf[0]), 0, signature, 32, 32);
                 }

@@ -218,12 +218,12 @@ namespace Syrerel.Libraries
             // Sends two APDUs. The first loads the 32-byte attribute hash (Lc=32), and the second
             // asks for 64 bytes (Le=0x40), which are taken as the signature. Either reply without
             // status 90 00 stops the signing.
-            if ((Object)scard != null && tokenType == "BST")
+            if (scard != null && tokenType == "BST")
             {
                 Byte[] _buf = new Byte[128];
                 int _buf_len = _buf.Length;
-                int cc = 5;
-                Byte[] _arInputData = new Byte[hashToSign.Length + cc];
+                int cmdOffset = 5;
+                Byte[] _arInputData = new Byte[hashToSign.Length + cmdOffset];
 
                 Helpers.SetBytes(0, _arInputData, 0);
                 Helpers.SetBytes(6, _arInputData, 1);
@@ -232,7 +232,7 @@ namespace Syrerel.Libraries
                 Helpers.SetBytes(32, _arInputData, 4);
 
                 int k = 0;
-                for (int i = cc; i < hashToSign.Length + cc; i++)
+                for (int i = cmdOffset; i < hashToSign.Length + cmdOffset; i++)
                 {
                     Buffer.SetByte(_arInputData, i, hashToSign[k]);
                     k++;
@@ -250,15 +250,15 @@ namespace Syrerel.Libraries
 
                 Array.Copy(_buf, 0, sign_buf, 0, 64);
             }
-            else if ((Object)scard != null && tokenType == "CBS")
+            else if (scard != null && tokenType == "CBS")
             {
                 Byte[] _buf = new Byte[128];
                 int _buf_len = _buf.Length;
-                int cc = 5;
+                int cmdOffset = 5;
                 // The length is taken from HashValue, but the loop copies hashToSign. Both are 32
                 // bytes. This card takes the digest in reversed byte order, so the loop copies the
                 // attribute hash from its last byte.
-                Byte[] _arInputData = new Byte[HashValue.Length + cc];
+                Byte[] _arInputData = new Byte[HashValue.Length + cmdOffset];
 
                 Helpers.SetBytes(0x80, _arInputData, 0);
                 Helpers.SetBytes(0x03, _arInputData, 1);
@@ -267,7 +267,7 @@ namespace Syrerel.Libraries
                 Helpers.SetBytes(32, _arInputData, 4);
 
                 int k = 0;
-                for (int i = cc; i < HashValue.Length + cc; i++)
+                for (int i = cmdOffset; i < HashValue.Length + cmdOffset; i++)
                 {
                     Buffer.SetByte(_arInputData, i, hashToSign[hashToSign.Length - 1 - k]);
                     k++;
@@ -277,7 +277,7 @@ namespace Syrerel.Libraries
                 Helpers.CheckCardReply(_buf, _buf_len, 64);
                 Array.Copy(_buf, 0, sign_buf, 0, 64);
             }
-            else if ((Object)scard == null && tokenType == "BAIK")
+            else if (scard == null && tokenType == "BAIK")
             {
                 // The token returns two hex halves. Element 1 fills bytes 0 to 31 and element 0
                 // fills bytes 32 to 63, so the order is swapped on purpose to make the 64-byte
@@ -287,7 +287,7 @@ namespace Syrerel.Libraries
                 Array.Copy(Helpers.HexToByteArray(garrBaikSignature[1]), sign_buf, 32);
                 Array.Copy(Helpers.HexToByteArray(garrBaikSignature[0]), 0, sign_buf, 32, 32);
             }
-            else if ((Object)scard == null && tokenType != "BAIK")
+            else if (scard == null && tokenType != "BAIK")
             {
                 // The key-file path hands the raw SET-tagged attributes to the native signer, not
                 // hashToSign. The native side is expected to hash them itself. The key file's
