@@ -70,7 +70,7 @@ namespace AllaNex
             }
 
             UInt32 dwStatus = 0;
-            String szAlgorithmName = "AllaNex Provider";
+            String szImplementation = "AllaNex Provider";
             String szProvHashName;
 
             // The public key OID alone selects the hash name. Any OID other than these three is
@@ -84,11 +84,10 @@ namespace AllaNex
             else
                 throw new Exception("Styx CNG not support certificates public key");
 
-            // Here the hash name is the algorithm and the fixed provider name is the
-            // implementation, the reverse of how the arguments are named in the other constructor.
+            // Here the hash name is the algorithm and the fixed provider name is the implementation.
             dwStatus = CNGUnsafe.BCryptOpenAlgorithmProvider(ref m_algorithmHandle,
                                                              szProvHashName,
-                                                             szAlgorithmName,
+                                                             szImplementation,
                                                              0);
 
             if (dwStatus != (UInt32)ECNGStatus.STATUS_SUCCESS)
@@ -99,7 +98,7 @@ namespace AllaNex
             // create hash object
             Reset();
             m_AlgorithmName = szProvHashName;
-            m_Implementation = szAlgorithmName;
+            m_Implementation = szImplementation;
             m_HashLength = CNGUnsafe.GetInt32HashProperty(m_hashHandle, BCrypt.BCRYPT_HASH_LENGTH);
         }
  

@@ -117,12 +117,12 @@ namespace AllaNex
                 }
 
                 // The silent flag stops any UI prompt while the key is opened.
-                UInt32 dwKeySpec = 0x40; // NCRYPT_SILENT_FLAG
+                UInt32 dwFlags = 0x40; // NCRYPT_SILENT_FLAG
 
                 // If the key lives in the machine key store, the flags are widened so
                 // NCryptOpenKey looks there instead of in the user store.
-                if ((int)CspProviderFlags.UseMachineKeyStore == ((int)csp.Flags & (int)CspProviderFlags.UseMachineKeyStore))
-                    dwKeySpec |= 0x20; // NCRYPT_MACHINE_KEY_FLAG
+                if (CspProviderFlags.UseMachineKeyStore == (csp.Flags & CspProviderFlags.UseMachineKeyStore))
+                    dwFlags |= 0x20; // NCRYPT_MACHINE_KEY_FLAG
 
                 dwStatus = CNGUnsafe.NCryptOpenStorageProvider(ref 
                                                                m_NCryptProvHandle, 
@@ -136,7 +136,7 @@ namespace AllaNex
                                                    ref m_NCryptKeyHandle,
                                                    csp.KeyContainerName,
                                                    0, // KeySpec
-                                                   dwKeySpec);
+                                                   dwFlags);
 
                 if (dwStatus != (UInt32)ECNGStatus.STATUS_SUCCESS)
                     throw new Exception(dwStatus.ToString("X8"));
