@@ -333,7 +333,7 @@ namespace Styx.Token.UserManager
 							if (cbRawCert > 0)
 							{
 								byte[] rawCert = new byte[cbRawCert];
-								for (int i = 0; (ulong)i < (ulong)cbRawCert; i++)
+								for (int i = 0; i < cbRawCert; i++)
 									rawCert[i] = baRawCert[i];
 								m_SlotNode.m_ListKeyRaw.Add(rawCert);
 								LogString("cbRawCert : " + cbRawCert.ToString());
@@ -359,7 +359,7 @@ namespace Styx.Token.UserManager
 							if (cbRawCert > 0)
 							{
 								byte[] rawCert = new byte[cbRawCert];
-								for (int i = 0; (ulong)i < (ulong)cbRawCert; i++)
+								for (int i = 0; i < cbRawCert; i++)
 									rawCert[i] = baRawCert[i];
 								m_SlotNode.m_ListKeyRaw.Add(rawCert);
 								LogString("cbRawCert : " + cbRawCert.ToString());
@@ -897,17 +897,17 @@ namespace Styx.Token.UserManager
 
             try
             {
-                X509Certificate2 cert1 = new X509Certificate2(m_slotDataList[0].m_ListKeyRaw[0]);
-                X509Certificate2 cert2 = new X509Certificate2(m_slotDataList[0].m_ListCertRaw[0]);
+                X509Certificate2 signCert = new X509Certificate2(m_slotDataList[0].m_ListKeyRaw[0]);
+                X509Certificate2 cryptCert = new X509Certificate2(m_slotDataList[0].m_ListCertRaw[0]);
 
 
                 RegistryKey rk = Registry.CurrentUser.CreateSubKey(Resource.ASCLIENT_REGKEY);
                 rk.SetValue(Resource.REGKEY_VALUE_SILENT, Convert.ToInt32(0), RegistryValueKind.DWord);
-                rk.SetValue(Resource.REGKEY_VALUE_SIGNCERTNUM, cert1.SerialNumber);
-                rk.SetValue(Resource.REGKEY_VALUE_SIGNCERTTHUMB, cert1.Thumbprint);
+                rk.SetValue(Resource.REGKEY_VALUE_SIGNCERTNUM, signCert.SerialNumber);
+                rk.SetValue(Resource.REGKEY_VALUE_SIGNCERTTHUMB, signCert.Thumbprint);
                 rk.SetValue(Resource.REGKEY_VALUE_ENCRYPT, Convert.ToInt32(1), RegistryValueKind.DWord);
-                rk.SetValue(Resource.REGKEY_VALUE_CRYPTCERTNUM, cert2.SerialNumber);
-                rk.SetValue(Resource.REGKEY_VALUE_CRYPTCERTTHUMB, cert2.Thumbprint);
+                rk.SetValue(Resource.REGKEY_VALUE_CRYPTCERTNUM, cryptCert.SerialNumber);
+                rk.SetValue(Resource.REGKEY_VALUE_CRYPTCERTTHUMB, cryptCert.Thumbprint);
                 rk.Close();
             }
             catch (Exception e)
@@ -954,7 +954,7 @@ namespace Styx.Token.UserManager
                             }
                             else
                             {
-                                subItem.Text = String.Copy(((uint)m_slotDataList[i].m_ListKeyCodes[j]).ToString("X8") + ": " + m_slotDataList[i].m_ListKeys[j].ToString());
+                                subItem.Text = String.Copy(m_slotDataList[i].m_ListKeyCodes[j].ToString("X8") + ": " + m_slotDataList[i].m_ListKeys[j].ToString());
                                 subItem.Image = Resource.stateBadKey;
                             }
                             subItem.Tag = i.ToString() + ":" + j.ToString();
@@ -975,7 +975,7 @@ namespace Styx.Token.UserManager
                             }
                             else
                             {
-                                subItem.Text = String.Copy(((uint)m_slotDataList[i].m_ListCertCodes[j]).ToString("X8") + ": " + m_slotDataList[i].m_ListCerts[j].ToString());
+                                subItem.Text = String.Copy(m_slotDataList[i].m_ListCertCodes[j].ToString("X8") + ": " + m_slotDataList[i].m_ListCerts[j].ToString());
                                 subItem.Image = Resource.stateBadCert;
                             }
                             subItem.Tag = i.ToString() + ":" + j.ToString();
